@@ -1,0 +1,8 @@
+using Valnetec.Core.Models;
+
+namespace Valnetec.Core.Services;
+
+public interface IHardwareTelemetryService
+{
+    Task<HardwareTelemetrySnapshot> ReadAsync(CancellationToken cancellationToken = default);
+}
