@@ -65,7 +65,7 @@ public sealed record BenchmarkReport
 /// <param name="Impact">Влияние на производительность системы.</param>
 /// <param name="Fix">Инструкции по исправлению.</param>
 /// <param name="Score">Итоговый (или базовый) штраф за эту проблему.</param>
-public sealed record BenchmarkWeakSpot(
+public sealed partial record BenchmarkWeakSpot(
     string Category,
     string Title,
     string Problem,
@@ -80,7 +80,7 @@ public sealed record BenchmarkWeakSpot(
 /// <param name="Name">Имя исполняемого файла процесса.</param>
 /// <param name="CpuTotalSec">Нагрузка на ядро CPU в секундах.</param>
 /// <param name="RamMb">Потребление памяти в мегабайтах.</param>
-public sealed record BenchmarkResourceHog(
+public sealed partial record BenchmarkResourceHog(
     string Name,
     double CpuTotalSec,
     int RamMb

@@ -1,26 +1,25 @@
 namespace Valnetec.Core.Models;
 
 /// <summary>
-/// Identifies a weak spot slowing down the system.
+/// Identifies a weak spot slowing down the system. The positional part (BenchmarkModels.2.cs)
+/// holds Title and Impact.
 /// </summary>
-public sealed record BenchmarkWeakSpot
+public sealed partial record BenchmarkWeakSpot
 {
     public string Component { get; init; } = "";
     /// <summary>
     /// Free-form text that defaults to "Warning" here but to "Info" for resource hogs.
     /// </summary>
     public string Severity { get; init; } = "Warning";
-    public string Title { get; init; } = "";
     public string Description { get; init; } = "";
-    public string Impact { get; init; } = "";
 }
 
 /// <summary>
-/// Identifies a resource hogging process running in the background.
+/// Identifies a resource hogging process running in the background. The positional part
+/// (BenchmarkModels.2.cs) holds Name.
 /// </summary>
-public sealed record BenchmarkResourceHog
+public sealed partial record BenchmarkResourceHog
 {
-    public string Name { get; init; } = "";
     public int ProcessCount { get; init; } = 1;
     public double MemoryMb { get; init; }
     public string Description { get; init; } = "";
@@ -28,9 +27,10 @@ public sealed record BenchmarkResourceHog
 }
 
 /// <summary>
-/// A structured tuning recommendation.
+/// A structured tuning recommendation the user can select. A mutable class cannot share the name
+/// of the positional record BenchmarkRecommendedAction, so it has its own.
 /// </summary>
-public sealed class BenchmarkRecommendedAction
+public sealed class BenchmarkRecommendedActionOption
 {
     /// <summary>
     /// Unlike the records above, this is a mutable class, so selection changes in place and

@@ -25,3 +25,24 @@ public enum ExperimentStatus
     Abandoned,
     Invalidated
 }
+
+/// <summary>
+/// One declared change of an experiment; Id must be unique within the experiment.
+/// </summary>
+public sealed record ExperimentChange
+{
+    public string Id { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string Detail { get; init; } = "";
+}
+
+/// <summary>
+/// Verdict of an evaluated experiment with the comparison it rests on.
+/// </summary>
+public sealed record ExperimentEvaluation
+{
+    public ExperimentOutcome Outcome { get; init; }
+    public PerformanceComparison Comparison { get; init; } = new();
+    public string Conclusion { get; init; } = "";
+    public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
+}

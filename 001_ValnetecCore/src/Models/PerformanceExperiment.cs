@@ -33,7 +33,7 @@ public sealed record PerformanceExperiment
 
 	public IReadOnlyList<ComparisonDimension> AllowedContextDifferences { get; init; } = [];
 
-	public ExperimentEvaluation Evaluation { get; init; }
+	public ExperimentEvaluation? Evaluation { get; init; }
 
 	public IReadOnlyList<string> Notes { get; init; } = [];
 }

@@ -37,5 +37,34 @@ public enum PerformanceMetricKind
     StartupDurationSeconds,
     ApplicationStartDurationSeconds,
     CrashCount,
-    HardwareErrorCount
+    HardwareErrorCount,
+    Capacity,
+    Efficiency,
+    DurationMilliseconds,
+    AverageStepDurationMilliseconds,
+    PeakPrivateBytes,
+    PeakWorkingSetBytes,
+    GpuMaximumUtilizationPercent,
+    GpuMaximumMemoryUtilizationPercent,
+    GpuMaximumPowerMilliwatts,
+    OcrProcessedCount,
+    OcrSkippedBySelectorCount
+}
+
+/// <summary>
+/// One measured value of a passport. A null Value means not measured; MinimumMeaningfulChangePercent
+/// is the noise band a comparison must exceed before calling a change real.
+/// </summary>
+public sealed record PerformanceMetric
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public PerformanceMetricKind Kind { get; init; }
+    public double? Value { get; init; }
+    public string Unit { get; init; } = "";
+    public PerformanceMetricDirection Direction { get; init; }
+    public CollectorAvailability Availability { get; init; }
+    public string Source { get; init; } = "";
+    public string Detail { get; init; } = "";
+    public double MinimumMeaningfulChangePercent { get; init; }
 }

@@ -11,5 +11,8 @@ public enum PerformanceScenarioKind
     Storage,
     Network,
     Stability,
-    Thermal
+    Thermal,
+    Launch,
+    Diagnostics,
+    General
 }

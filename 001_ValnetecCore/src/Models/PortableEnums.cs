@@ -1,21 +1,5 @@
 namespace Valnetec.Core.Models;
 
-/// <summary>
-/// Numbers are set explicitly, so reordering or inserting members leaves each existing member's
-/// value unchanged.
-/// </summary>
-public enum NetworkOptimizationType
-{
-    AutoTune = 0,
-    EnableUndi = 1,
-    DisableUndi = 2,
-    EnableEee = 3,
-    DisableEee = 4,
-    TweakTcp = 5,
-    OptimizeDns = 6,
-    SetQos = 7
-}
-
 public enum AdapterOptimizationVerdict
 {
     ReadyForActivation = 0,
@@ -31,10 +15,14 @@ public enum MacPolicyVerdict
     StickyRisk = 3
 }
 
+/// <summary>
+/// Good is the zero value, so an unset severity reads as no problem.
+/// </summary>
 public enum AuditFindingSeverity
 {
     Good = 0,
     Info = 1,
     Warning = 2,
-    PreviewOnly = 3
+    PreviewOnly = 3,
+    Critical = 4
 }

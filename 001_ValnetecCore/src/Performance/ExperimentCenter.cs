@@ -5,7 +5,7 @@ namespace Valnetec.Core.Performance;
 
 /// <summary>
 /// State machine for one performance experiment: Draft → BaselineCaptured → ChangeApplied →
-/// FollowUpCaptured → Completed or Invalid, with RolledBack reachable from any status but Draft and
+/// FollowUpCaptured → Evaluated or Invalidated, with RolledBack reachable from any status but Draft and
 /// Abandoned. Every transition returns a new record via "with" and never mutates the input.
 /// </summary>
 public sealed class ExperimentCenter : IExperimentCenter
@@ -136,7 +136,7 @@ public sealed class ExperimentCenter : IExperimentCenter
         var evaluation = BuildEvaluation(experiment, comparison);
         return experiment with
         {
-            Status = evaluation.Outcome == ExperimentOutcome.Invalid ? ExperimentStatus.Invalid : ExperimentStatus.Completed,
+            Status = evaluation.Outcome == ExperimentOutcome.Invalid ? ExperimentStatus.Invalidated : ExperimentStatus.Evaluated,
             Evaluation = evaluation,
             UpdatedAt = DateTimeOffset.UtcNow
         };
@@ -174,7 +174,7 @@ public sealed class ExperimentCenter : IExperimentCenter
     {
         // Comparability is checked before anything else, so a non-comparable pair is Invalid even
         // when a change was declared and metrics moved.
-        if (comparison.Disposition != ComparisonDisposition.Comparable)
+        if (comparison.Disposition != PerformanceComparisonDisposition.Comparable)
         {
             return new ExperimentEvaluation
             {

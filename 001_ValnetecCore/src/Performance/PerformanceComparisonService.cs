@@ -262,7 +262,7 @@ public sealed class PerformanceComparisonService : IPerformanceComparisonService
             after.Availability != CollectorAvailability.Available ||
             before.Value is null || after.Value is null)
             return Inconclusive(id, prototype, before, after, evidence, "Нет двух доступных числовых измерений.");
-        if (before.Direction == PerformanceMetricDirection.Unknown || after.Direction != before.Direction)
+        if (before.Direction == PerformanceMetricDirection.Informational || after.Direction != before.Direction)
             return Inconclusive(id, prototype, before, after, evidence,
                 "Для метрики не задано единое направление пользы.");
         if (!string.Equals(before.Source, after.Source, StringComparison.OrdinalIgnoreCase))

@@ -1,0 +1,16 @@
+namespace Valnetec.Core.Models;
+
+/// <summary>
+/// Сетевой адаптер. Type holds the NetworkInterfaceType name ("Ethernet", "Wireless80211",
+/// "Loopback", ...) and Status the OperationalStatus name.
+/// </summary>
+public sealed record NetworkAdapterInfo
+{
+    public string Name { get; init; } = "";
+    public string Description { get; init; } = "";
+    public string Type { get; init; } = "";
+    public string Status { get; init; } = "";
+    public bool IsUp { get; init; }
+    public long? SpeedBitsPerSecond { get; init; }
+    public IReadOnlyList<string> IpAddresses { get; init; } = Array.Empty<string>();
+}
