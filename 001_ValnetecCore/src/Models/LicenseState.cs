@@ -19,5 +19,9 @@ public enum LicenseState
     /// <summary>The paid service is not configured for this build.</summary>
     Unavailable,
     /// <summary>A local request could not be formed.</summary>
-    Invalid
+    Invalid,
+    /// <summary>The cached entitlement failed signature or device-binding checks.</summary>
+    Untrusted,
+    /// <summary>The licence could not be checked, or the offline period has run out.</summary>
+    Error
 }
