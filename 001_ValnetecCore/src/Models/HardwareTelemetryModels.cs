@@ -9,7 +9,20 @@ public sealed record SensorReading(
     string Kind,
     double Value,
     string Unit,
-    string Source);
+    string Source)
+{
+    /// <summary>
+    /// How Value was obtained, e.g. a single read when the snapshot was taken; empty when not
+    /// stated.
+    /// </summary>
+    public string TelemetryMode { get; init; } = "";
+    /// <summary>
+    /// Lowest and highest values the sensor library saw since it was opened; null when not given.
+    /// </summary>
+    public double? MinimumValue { get; init; }
+    public double? MaximumValue { get; init; }
+    public DateTimeOffset? Timestamp { get; init; }
+}
 
 public sealed record HardwareTelemetryAccess
 {

@@ -33,6 +33,20 @@ public sealed record StorageDeviceInfo
     public long? PowerCycleCount { get; init; }
     public long? PowerOnHours { get; init; }
     public int? RotationRateRpm { get; init; }
+    /// <summary>
+    /// Volumes ("C:") this device backs. A temperature is attached only to a device with exactly
+    /// one, so an empty list also means "not mapped".
+    /// </summary>
+    public IReadOnlyList<string> ActiveVolumes { get; init; } = Array.Empty<string>();
+    /// <summary>
+    /// Where TemperatureCelsius came from: the sensor's read mode, its min/max, name, id and time.
+    /// </summary>
+    public string TemperatureTelemetryMode { get; init; } = "";
+    public double? TemperatureMinimumCelsius { get; init; }
+    public double? TemperatureMaximumCelsius { get; init; }
+    public string TemperatureSourceName { get; init; } = "";
+    public string TemperatureSourceIdentifier { get; init; } = "";
+    public DateTimeOffset? TemperatureSampledAt { get; init; }
 }
 
 public sealed record SmartStatusObservation
