@@ -71,7 +71,11 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
     private static string Truncate(string value, int maximum) =>
         value.Length <= maximum ? value : string.Concat(value.AsSpan(0, maximum), "…");
 
-    private static async Task<DriverCollection> CollectDriversAsync(CancellationToken ct)
+    /// <summary>
+    /// Display adapters only, with their signed driver version; the GPU inventory is built from
+    /// these rows. The full device list is CollectDriversAsync.
+    /// </summary>
+    private static async Task<DisplayDriverCollection> CollectDisplayDriversAsync(CancellationToken ct)
     {
         IReadOnlyList<Dictionary<string, object?>> drivers;
         try
@@ -85,7 +89,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
         {
             // A query failure yields an empty list plus a truncated message, so the caller reports
             // the reason instead of throwing.
-            return new DriverCollection([], Truncate(ex.Message, 300));
+            return new DisplayDriverCollection([], Truncate(ex.Message, 300));
         }
 
         var values = drivers
@@ -96,7 +100,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
             .Where(static row => row.DriverVersion is not null)
             .ToArray();
 
-        return new DriverCollection(values, values.Length == 0 ? "Signed display driver row was empty." : null);
+        return new DisplayDriverCollection(values, values.Length == 0 ? "Signed display driver row was empty." : null);
     }
 
     private static async Task<IReadOnlyList<Dictionary<string, object?>>> QueryWmiAsync(
@@ -140,6 +144,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
         }, ct).WaitAsync(WmiTimeout + TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
     }
 
+    [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(fallback))]
     private static string? Text(Dictionary<string, object?> row, string key, string? fallback)
     {
         string? value = row.GetValueOrDefault(key)?.ToString();
@@ -147,6 +152,8 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
         // than falling back.
         return string.IsNullOrEmpty(value) ? fallback : value.Trim();
     }
+    /// <summary>For keys and ids: a missing value reads as "", never null.</summary>
+    private static string Text(Dictionary<string, object?> row, string key) => Text(row, key, "");
     private static string? TextOrNull(Dictionary<string, object?> row, string key) =>
         row.GetValueOrDefault(key)?.ToString() is { Length: > 0 } value ? value.Trim() : null;
 
@@ -255,8 +262,8 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                 TemperatureTelemetryMode = sensor.TelemetryMode,
                 TemperatureMinimumCelsius = sensor.MinimumValue,
                 TemperatureMaximumCelsius = sensor.MaximumValue,
-                TemperatureSourceName = sensor.SensorName,
-                TemperatureSourceIdentifier = sensor.HardwareIdentifier,
+                TemperatureSourceName = sensor.Name,
+                TemperatureSourceIdentifier = sensor.HardwareId,
                 TemperatureSampledAt = sensor.Timestamp
             };
         }).ToArray();

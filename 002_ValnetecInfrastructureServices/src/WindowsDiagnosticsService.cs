@@ -485,6 +485,21 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
         }
     }
 
+    private static bool? ReadDelayedAutoStart(string serviceName)
+    {
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{serviceName}", false);
+            // DelayedAutostart is a DWORD; a missing key or value, or another type, is unknown.
+            return key?.GetValue("DelayedAutostart") is int value ? value != 0 : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
+        {
+            // An unreadable service key or a name Windows rejects is unknown, never a failure.
+            return null;
+        }
+    }
+
     private static string? TryReadStartupFolderTarget(string path)
     {
         try
