@@ -92,7 +92,7 @@ public sealed class LicensingService : ILicensingService
     {
         var settings = await GetSettingsAsync(ct);
         if (string.IsNullOrEmpty(settings.PublicKeyPem))
-            return new LicenseStatus(LicenseState.Missing, "", null, null, Array.Empty<string>(),
+            return new LicenseStatus(LicenseState.Unavailable, "", null, null, Array.Empty<string>(),
                 "Сначала настройте сервер и его открытый ключ.");
 
         await gate.WaitAsync(ct);
@@ -187,9 +187,9 @@ public sealed class LicensingService : ILicensingService
                 claims.OfflineUntilUtc, Array.Empty<string>(),
                 "Офлайн-период истёк. Подключитесь к серверу.");
         // Between the refresh time and the offline limit the licence still works but reports
-        // OfflineGrace.
+        // Grace.
         bool refreshRequired = now >= claims.RefreshAfterUtc;
-        return new LicenseStatus(refreshRequired ? LicenseState.OfflineGrace : LicenseState.Active,
+        return new LicenseStatus(refreshRequired ? LicenseState.Grace : LicenseState.Active,
             claims.Plan, claims.ExpiresUtc, claims.OfflineUntilUtc, claims.Features,
             refreshRequired ? "Офлайн-режим: лицензия действует до следующей обязательной проверки." : "Лицензия активна.");
     }

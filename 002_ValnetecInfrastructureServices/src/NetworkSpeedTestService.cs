@@ -32,6 +32,17 @@ public static class NetworkSpeedTestService
     };
 
     /// <summary>
+    /// Null (the default) measures against the real remote hosts named below. When set, every probe
+    /// host (idle, loaded and game-server pings, their TCP fallback port) and the download/upload
+    /// URLs point at this one address instead, so a run can measure against a local server that
+    /// serves __down?bytes=N and __up.
+    /// </summary>
+    public static Uri? RemoteBaseAddress { get; set; }
+
+    private static string Remote(string url) =>
+        RemoteBaseAddress is null ? url : new Uri(RemoteBaseAddress, new Uri(url).PathAndQuery.TrimStart('/')).ToString();
+
+    /// <summary>
     /// Выполняет полноценный профессиональный SpeedTest и Bufferbloat аудит реального подключения (TCP HTTP потоки).
     /// Измеряет чистый пинг, затем пинг во время полной загрузки, высчитывает задержку буфера роутера и расшифровывает причины фризов.
     /// </summary>
@@ -103,7 +114,7 @@ public static class NetworkSpeedTestService
             // Two parallel 10,000,000-byte streams are opened to saturate the link. The 2.5 s
             // cutoff normally ends them early, so speed comes from the bytes actually read, not
             // the requested size.
-            var downloadUrls = new[] { "https://speed.cloudflare.com/__down?bytes=10000000", "https://speed.cloudflare.com/__down?bytes=10000000" };
+            var downloadUrls = new[] { Remote("https://speed.cloudflare.com/__down?bytes=10000000"), Remote("https://speed.cloudflare.com/__down?bytes=10000000") };
             var tasks = downloadUrls.Select(async url =>
             {
                 try
@@ -193,7 +204,7 @@ public static class NetworkSpeedTestService
 
                 // If the 3 s cutoff cancels the POST before it completes, nothing is credited and
                 // the upload speed is 0.
-                using var response = await HttpClient.PostAsync("https://speed.cloudflare.com/__up", content, uploadCts.Token).ConfigureAwait(false);
+                using var response = await HttpClient.PostAsync(Remote("https://speed.cloudflare.com/__up"), content, uploadCts.Token).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                     bytesSent += payload.Length;
             }
@@ -286,8 +297,7 @@ public static class NetworkSpeedTestService
         // A run counts as successful if either direction measured a non-zero speed, even when
         // speedError is set.
         bool hasSpeed = speedResult.DownloadMbps > 0 || speedResult.UploadMbps > 0;
-        speedResult.IsSuccess = hasSpeed;
-        speedResult.ErrorMessage = speedError;
+        speedResult = speedResult with { IsSuccess = hasSpeed, ErrorMessage = speedError ?? string.Empty };
 
         var lagAudit = new NetworkLagQualityAudit
         {
@@ -467,6 +477,7 @@ public static class NetworkSpeedTestService
 
     private static async Task<double?> QuickProbeLatencyAsync(string hostOrIp, CancellationToken ct)
     {
+        hostOrIp = RemoteBaseAddress?.Host ?? hostOrIp;
         try
         {
             using var ping = new System.Net.NetworkInformation.Ping();
@@ -484,7 +495,7 @@ public static class NetworkSpeedTestService
             // covers name resolution, so the value can read higher than the ICMP round trip.
             using var client = new TcpClient();
             var sw = Stopwatch.StartNew();
-            var connectTask = client.ConnectAsync(hostOrIp, 443, ct).AsTask();
+            var connectTask = client.ConnectAsync(hostOrIp, RemoteBaseAddress?.Port ?? 443, ct).AsTask();
             var timeoutTask = Task.Delay(1200, ct);
 
             var winner = await Task.WhenAny(connectTask, timeoutTask).ConfigureAwait(false);

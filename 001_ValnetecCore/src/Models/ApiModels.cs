@@ -13,3 +13,29 @@ public sealed record UpdateCheckResponse(string CurrentVersion, string LatestVer
 /// TargetPlan null means no plan filter is passed.
 /// </summary>
 public sealed record TelegramBroadcastRequest(string Message, string? TargetPlan = null, bool UpdateKeyboards = true);
+
+/// <summary>
+/// Account is set only on success; a refusal carries just the message to show.
+/// </summary>
+public sealed record AuthResponse(bool Success, string Message, UserAccountDto? Account = null);
+
+/// <summary>
+/// Device fields, country, language and referral code default to null, like AuthLoginRequest's
+/// device fields.
+/// </summary>
+public sealed record AuthRegisterRequest(
+    string Email,
+    string Password,
+    string DisplayName,
+    string? DeviceId = null,
+    string? DeviceName = null,
+    string? Country = null,
+    string? PreferredLanguage = null,
+    string? ReferralCode = null);
+
+/// <summary>
+/// Account is null unless a purchase changed the plan.
+/// </summary>
+public sealed record PurchaseSubscriptionResponse(bool Success, string Message, string Plan, UserAccountDto? Account = null);
+
+public sealed record TelegramUnlinkRequest(long TelegramUserId);

@@ -27,6 +27,15 @@ public sealed record LicenseDeviceRequest(
     Guid RequestId);
 
 /// <summary>
+/// Refresh of a cached grant; the token itself travels as the bearer header, so the body names only
+/// the device and the client that asks.
+/// </summary>
+public sealed record LicenseRefreshRequest(
+    string DeviceId,
+    string DeviceName,
+    string ClientVersion);
+
+/// <summary>
 /// ReportSha256 defaults to null, so runs without a report may omit it.
 /// </summary>
 public sealed record OneTimeRequest(
