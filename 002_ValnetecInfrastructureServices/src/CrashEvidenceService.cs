@@ -119,11 +119,11 @@ public sealed class CrashEvidenceService : ICrashEvidenceService
         // The three sources are read one after another. A failure in one is turned into that
         // source's CollectorStatus and does not stop the others.
         var minidump = ReadDumpDirectory("crash-minidump", "Стандартные минидампы Windows", _locations.MinidumpDirectory,
-            CrashDumpArtifactKind.Minidump, "%SystemRoot%\\Minidump", cancellationToken);
+            CrashDumpArtifactKind.WindowsMinidump, "%SystemRoot%\\Minidump", cancellationToken);
         var memory = ReadSingleDump("crash-memory-dump", "Стандартный MEMORY.DMP Windows", _locations.MemoryDumpPath,
-            CrashDumpArtifactKind.MemoryKernelOrFull, "%SystemRoot%\\MEMORY.DMP", cancellationToken);
+            CrashDumpArtifactKind.WindowsMemoryDump, "%SystemRoot%\\MEMORY.DMP", cancellationToken);
         var userDumps = ReadDumpDirectory("crash-user-dumps", "Дампы приложений текущего пользователя", _locations.UserCrashDumpsDirectory,
-            CrashDumpArtifactKind.UserApplication, "%LOCALAPPDATA%\\CrashDumps", cancellationToken);
+            CrashDumpArtifactKind.UserCrashDump, "%LOCALAPPDATA%\\CrashDumps", cancellationToken);
         var settings = _registryReader.Read(cancellationToken);
         return new CrashEvidenceInventory
         {

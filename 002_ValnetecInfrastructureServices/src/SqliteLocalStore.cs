@@ -183,7 +183,7 @@ ON CONFLICT(id) DO UPDATE SET captured_at=excluded.captured_at,scenario=excluded
         // then reads it back as empty, not null.
         command.Parameters.AddWithValue("$target", passport.Context.TargetId ?? string.Empty);
         command.Parameters.AddWithValue("$metrics", passport.Metrics.Count);
-        command.Parameters.AddWithValue("$available", passport.Metrics.Count(metric => metric.Availability == MetricAvailability.Available));
+        command.Parameters.AddWithValue("$available", passport.Metrics.Count(metric => metric.Availability == CollectorAvailability.Available));
         command.Parameters.AddWithValue("$json", JsonSerializer.Serialize(passport, ReportJson.Options));
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
