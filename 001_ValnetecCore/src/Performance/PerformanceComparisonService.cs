@@ -279,17 +279,18 @@ public sealed class PerformanceComparisonService : IPerformanceComparisonService
         // 20.
         var percent = delta / Math.Abs(before.Value.Value) * 100d;
         // The stricter of the two thresholds applies, and a negative threshold is clamped to 0.
-        // With a threshold of 0, a zero change satisfies usefulChange >= 0 and is rated Improved.
+        // An unchanged value is never Improved or Regressed, even with a threshold of 0.
         var threshold = Math.Max(0d, Math.Max(before.MinimumMeaningfulChangePercent, after.MinimumMeaningfulChangePercent));
         // Flip the sign so that a positive usefulChange always means better. Example:
         // LowerIsBetter, before 20, after 18 gives percent -10 and usefulChange 10, which is
         // Improved at a 5% threshold.
         var usefulChange = before.Direction == PerformanceMetricDirection.HigherIsBetter ? percent : -percent;
         // Both bounds are inclusive, so a change exactly equal to the threshold counts as a real
-        // change. Example: threshold 5, usefulChange -5 is Regressed, and -4.9 is WithinNoise.
-        var verdict = usefulChange >= threshold
+        // change. Example: threshold 5, usefulChange -5 is Regressed, and -4.9 is WithinNoise; a
+        // zero change is WithinNoise.
+        var verdict = usefulChange > 0 && usefulChange >= threshold
             ? MetricComparisonVerdict.Improved
-            : usefulChange <= -threshold ? MetricComparisonVerdict.Regressed : MetricComparisonVerdict.WithinNoise;
+            : usefulChange < 0 && usefulChange <= -threshold ? MetricComparisonVerdict.Regressed : MetricComparisonVerdict.WithinNoise;
         return new()
         {
             MetricId = id,

@@ -181,7 +181,7 @@ public sealed class EvidenceRuleEngine : IEvidenceRuleEngine
 
         // Any operator that is neither Exists nor numeric reaches this text branch; only Equals
         // matches on equality, every other operator matches on inequality.
-        if (fact.TextValue is null)
+        if (string.IsNullOrEmpty(fact.TextValue))
         {
             return Inconclusive(condition, fact, "Для текстового условия нет текстового значения.");
         }
@@ -245,7 +245,7 @@ public sealed class EvidenceRuleEngine : IEvidenceRuleEngine
             // Only Equals and NotEquals are checked for a text value; other non-numeric operators
             // pass validation.
             if ((condition.Operator == EvidenceRuleOperator.Equals || condition.Operator == EvidenceRuleOperator.NotEquals) &&
-                condition.TextValue is null)
+                string.IsNullOrEmpty(condition.TextValue))
             {
                 throw new ArgumentException("Для текстового оператора задано текстовое значение.", nameof(rule));
             }
