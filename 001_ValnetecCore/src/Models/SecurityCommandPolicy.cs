@@ -22,8 +22,10 @@ public static class SecurityCommandPolicy
     {
         if (string.IsNullOrWhiteSpace(command)) return false;
         if (command.IndexOfAny(['&', '|', ';', '`', '$', '>', '<', '\n', '\r']) >= 0) return true;
+        // Slashes, backslashes, '@' and quotes split too, so a Telegram "/shutdown@Bot", a full
+        // path to a tool or a quoted name still yields its verb.
         string[] words = command.Trim().TrimStart('/').ToLowerInvariant()
-            .Split([' ', '\t', '_', '-', '.', ':', ','], StringSplitOptions.RemoveEmptyEntries);
+            .Split([' ', '\t', '_', '-', '.', ':', ',', '/', '\\', '@', '"', '\''], StringSplitOptions.RemoveEmptyEntries);
         return words.Any(word => DangerousWords.Contains(word, StringComparer.Ordinal));
     }
 }
