@@ -52,7 +52,11 @@ public sealed class PerformanceComparisonTests
         Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(Fps(80)), Passport(Fps(100))).Verdict);
         Assert.Equal(MetricComparisonVerdict.Regressed, Single(Passport(Fps(80)), Passport(Fps(60))).Verdict);
         Assert.Equal(MetricComparisonVerdict.WithinNoise, Single(Passport(Fps(80)), Passport(Fps(62))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.WithinNoise, Single(Passport(Fps(80) with { MinimumMeaningfulChangePercent = 0 }), Passport(Fps(80))).Verdict);
+        // Without a declared noise band any change counts, but an unchanged value stays neutral.
+        var noBand = Fps(80) with { MinimumMeaningfulChangePercent = 0 };
+        Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(noBand), Passport(noBand with { Value = 81 })).Verdict);
+        Assert.Equal(MetricComparisonVerdict.Regressed, Single(Passport(noBand), Passport(noBand with { Value = 79 })).Verdict);
+        Assert.Equal(MetricComparisonVerdict.WithinNoise, Single(Passport(noBand), Passport(noBand)).Verdict);
 
         var frameTime = Fps(12.5) with { Id = "frametime.p99", Kind = PerformanceMetricKind.P99FrameTimeMilliseconds, Unit = "ms", Direction = PerformanceMetricDirection.LowerIsBetter };
         Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(frameTime), Passport(frameTime with { Value = 9 })).Verdict);
