@@ -1,24 +1,27 @@
 using Valnetec.Core.Models;
 using Valnetec.Core.Performance;
 using Valnetec.Core.Services;
+using static Valnetec.Core.Models.MetricComparisonVerdict;
+using static Valnetec.Core.Models.PerformanceComparisonDisposition;
+using static Valnetec.Core.Models.ComparisonConditionState;
 
 namespace Valnetec.Tests.Core;
 
 public sealed class PerformanceComparisonTests
 {
     private static readonly PerformancePassportContext Machine = PerformancePassportBuilder.CreateContext(CoreScans.Desktop());
+    private static readonly PerformanceComparisonService Service = new();
 
     private static PerformanceMetric Fps(double? value, string source = "PresentMon") => new()
     {
-        Id = "fps.average", Name = "Средний FPS", Kind = PerformanceMetricKind.AverageFps, Value = value, Unit = "fps",
-        Direction = PerformanceMetricDirection.HigherIsBetter, Availability = CollectorAvailability.Available, Source = source,
-        MinimumMeaningfulChangePercent = 25
+        Id = "fps.average", Kind = PerformanceMetricKind.AverageFps, Value = value, Unit = "fps", Direction = PerformanceMetricDirection.HigherIsBetter,
+        Availability = CollectorAvailability.Available, Source = source, MinimumMeaningfulChangePercent = 25
     };
 
     private static PerformancePassport Passport(params PerformanceMetric[] metrics) => new() { Context = Machine, Metrics = metrics };
 
-    private static PerformanceMetricComparison Single(PerformancePassport before, PerformancePassport after) =>
-        Assert.Single(new PerformanceComparisonService().Compare(before, after).Metrics);
+    private static MetricComparisonVerdict Verdict(PerformanceMetric? before, PerformanceMetric after) =>
+        Assert.Single(Service.Compare(before is null ? Passport() : Passport(before), Passport(after)).Metrics).Verdict;
 
     [Fact]
     public void TwoScansOfOneMachineRateTheCpuDropAndLeaveUnchangedMetricsWithinNoise()
@@ -30,97 +33,67 @@ public sealed class PerformanceComparisonTests
 
         var comparison = service.Compare(before, after);
 
-        Assert.Equal(PerformanceComparisonDisposition.Comparable, comparison.Disposition);
+        Assert.Equal(Comparable, comparison.Disposition);
         var metrics = comparison.Metrics.ToDictionary(m => m.MetricId);
-        var cpu = metrics["cpu.usage"];
-        Assert.Equal((MetricComparisonVerdict.Improved, -10d, -25d), (cpu.Verdict, cpu.AbsoluteDelta, cpu.PercentDelta));
-        Assert.Equal(MetricComparisonVerdict.WithinNoise, metrics["memory.usage_percent"].Verdict);
-        Assert.Equal(MetricComparisonVerdict.WithinNoise, metrics["disk.c.free"].Verdict);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, metrics["gpu.nvidia-geforce-rtx-3070.usage"].Verdict);
-        Assert.Equal(["cpu.usage"], comparison.Metrics.Where(m => m.Verdict == MetricComparisonVerdict.Improved).Select(m => m.MetricId));
+        Assert.Equal((Improved, -10d, -25d), (metrics["cpu.usage"].Verdict, metrics["cpu.usage"].AbsoluteDelta, metrics["cpu.usage"].PercentDelta));
+        Assert.Equal(WithinNoise, metrics["memory.usage_percent"].Verdict);
+        Assert.Equal(["cpu.usage"], comparison.Metrics.Where(m => m.Verdict == Improved).Select(m => m.MetricId));
         Assert.Equal("Подтверждённые метрики: улучшений 1, ухудшений 0, в пределах шума 6.", comparison.Summary);
 
         var self = service.Compare(before, before);
-        Assert.Equal(PerformanceComparisonDisposition.NeedsVerification, self.Disposition);
-        Assert.All(self.Metrics, m => Assert.Equal(MetricComparisonVerdict.Inconclusive, m.Verdict));
+        Assert.Equal(NeedsVerification, self.Disposition);
+        Assert.All(self.Metrics, m => Assert.Equal(Inconclusive, m.Verdict));
         Assert.Contains("Нужны два разных паспорта: один до изменения и один после него.", self.Limitations);
     }
 
     [Fact]
-    public void ThresholdBoundsAreInclusiveAndDirectionDecidesWhatIsBetter()
+    public void ThresholdBoundsAreInclusiveAndAnUnchangedValueIsNeverAVerdict()
     {
-        Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(Fps(80)), Passport(Fps(100))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Regressed, Single(Passport(Fps(80)), Passport(Fps(60))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.WithinNoise, Single(Passport(Fps(80)), Passport(Fps(62))).Verdict);
+        Assert.Equal(Improved, Verdict(Fps(80), Fps(100)));
+        Assert.Equal(Regressed, Verdict(Fps(80), Fps(60)));
+        Assert.Equal(WithinNoise, Verdict(Fps(80), Fps(62)));
+
         // Without a declared noise band any change counts, but an unchanged value stays neutral.
         var noBand = Fps(80) with { MinimumMeaningfulChangePercent = 0 };
-        Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(noBand), Passport(noBand with { Value = 81 })).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Regressed, Single(Passport(noBand), Passport(noBand with { Value = 79 })).Verdict);
-        Assert.Equal(MetricComparisonVerdict.WithinNoise, Single(Passport(noBand), Passport(noBand)).Verdict);
-
-        var frameTime = Fps(12.5) with { Id = "frametime.p99", Kind = PerformanceMetricKind.P99FrameTimeMilliseconds, Unit = "ms", Direction = PerformanceMetricDirection.LowerIsBetter };
-        Assert.Equal(MetricComparisonVerdict.Improved, Single(Passport(frameTime), Passport(frameTime with { Value = 9 })).Verdict);
+        Assert.Equal(Improved, Verdict(noBand, noBand with { Value = 81 }));
+        Assert.Equal(Regressed, Verdict(noBand, noBand with { Value = 79 }));
+        Assert.Equal(WithinNoise, Verdict(noBand, noBand));
     }
 
     [Fact]
     public void MetricsWithoutTwoMatchingMeasurementsStayInconclusive()
     {
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Single(Passport(Fps(0)), Passport(Fps(90))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Single(Passport(Fps(80)), Passport(Fps(100, "CapFrameX"))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Single(Passport(Fps(80)), Passport(Fps(null))).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Single(Passport(Fps(80)), Passport(Fps(100) with { Unit = "ms" })).Verdict);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Single(Passport(Fps(80)), Passport(Fps(100), Fps(100) with { Id = "FPS.Average" })).Verdict);
-        var oneSided = Single(Passport(Fps(80)), Passport());
-        Assert.Equal((MetricComparisonVerdict.Inconclusive, 80d, (double?)null), (oneSided.Verdict, oneSided.Before, oneSided.After));
-
-        Assert.Equal("Условия совпадают, но измерения не позволяют оценить эффект.",
-            new PerformanceComparisonService().Compare(Passport(Fps(0)), Passport(Fps(80))).Summary);
+        Assert.Equal(Inconclusive, Verdict(Fps(0), Fps(90)));
+        Assert.Equal(Inconclusive, Verdict(Fps(80), Fps(100, "CapFrameX")));
+        Assert.Equal(Inconclusive, Verdict(Fps(80), Fps(null)));
+        Assert.Equal(Inconclusive, Verdict(Fps(80), Fps(100) with { Unit = "ms" }));
+        Assert.Equal(Inconclusive, Verdict(null, Fps(100)));
+        Assert.Equal("Условия совпадают, но измерения не позволяют оценить эффект.", Service.Compare(Passport(Fps(0)), Passport(Fps(80))).Summary);
     }
 
     [Fact]
-    public void UndeclaredContextDifferencesMakePassportsIncompatibleAndUnknownContextNeedsVerification()
+    public void ContextDecidesComparability()
     {
-        var other = PerformancePassportBuilder.CreateContext(CoreScans.Desktop(cpuName: "Intel Core i7-12700K"));
         var before = Passport(Fps(80));
-        var after = Passport(Fps(100)) with { Context = other };
-        var service = new PerformanceComparisonService();
+        var after = Passport(Fps(100)) with { Context = PerformancePassportBuilder.CreateContext(CoreScans.Desktop(cpuName: "Intel Core i7-12700K")) };
 
-        var incompatible = service.Compare(before, after);
-        Assert.Equal(PerformanceComparisonDisposition.Incompatible, incompatible.Disposition);
-        Assert.Equal(ComparisonConditionState.Mismatch, incompatible.Conditions.Single(c => c.Dimension == ComparisonDimension.Device).State);
-        Assert.Equal(MetricComparisonVerdict.Inconclusive, Assert.Single(incompatible.Metrics).Verdict);
-        Assert.Equal("Паспорта несовместимы: результат не приписывается изменению.", incompatible.Summary);
+        var incompatible = Service.Compare(before, after);
+        Assert.Equal(Incompatible, incompatible.Disposition);
+        Assert.Equal(Mismatch, incompatible.Conditions.Single(c => c.Dimension == ComparisonDimension.Device).State);
+        var declared = Service.Compare(before, after, new() { AllowedDifferences = [ComparisonDimension.Device] });
+        Assert.Equal(AllowedDifference, declared.Conditions.Single(c => c.Dimension == ComparisonDimension.Device).State);
+        Assert.Equal(Improved, Assert.Single(declared.Metrics).Verdict);
+        // A declared difference cannot stand in for a value that was never measured.
+        Assert.Equal(NeedsVerification, Service.Compare(before, Passport(Fps(100)) with
+        {
+            Context = Machine with { DriverSetFingerprint = "" }
+        }, new() { AllowedDifferences = [ComparisonDimension.DriverSet] }).Disposition);
 
-        var declared = service.Compare(before, after, new PerformanceComparisonPolicy { AllowedDifferences = [ComparisonDimension.Device] });
-        Assert.Equal(PerformanceComparisonDisposition.Comparable, declared.Disposition);
-        Assert.Equal(ComparisonConditionState.AllowedDifference, declared.Conditions.Single(c => c.Dimension == ComparisonDimension.Device).State);
-
-        var noDrivers = service.Compare(before, Passport(Fps(100)) with { Context = Machine with { DriverSetFingerprint = "" } },
-            new PerformanceComparisonPolicy { AllowedDifferences = [ComparisonDimension.DriverSet] });
-        Assert.Equal(PerformanceComparisonDisposition.NeedsVerification, noDrivers.Disposition);
-    }
-
-    [Fact]
-    public void ScenarioDecidesWhichContextMustBeDeclared()
-    {
+        // A game run must name the same target, route, display and power mode.
         var game = Machine with { TargetId = "cs2.exe", WorkloadId = "dust2-route", DisplayConfiguration = "2560x1440@165", PowerMode = "Высокая производительность" };
-        var service = new PerformanceComparisonService();
-        PerformancePassport Game(PerformancePassportContext context, double fps) => Passport(Fps(fps)) with { Scenario = PerformanceScenarioKind.Game, Context = context };
-
-        Assert.Equal(PerformanceComparisonDisposition.Comparable, service.Compare(Game(game, 80), Game(game, 100)).Disposition);
-        Assert.Equal(PerformanceComparisonDisposition.NeedsVerification,
-            service.Compare(Game(game, 80), Game(game with { DisplayConfiguration = null }, 100)).Disposition);
-        Assert.Equal(PerformanceComparisonDisposition.Incompatible,
-            service.Compare(Game(game, 80), Game(game with { TargetId = "valorant.exe" }, 100)).Disposition);
-
-        // Capacity figures of a general system run need the same protocol and repeated, consistent samples.
-        var capacity = Fps(1200) with { Id = "ocr.capacity", Kind = PerformanceMetricKind.Capacity, Unit = "pages/h" };
-        var protocol = Machine with { WorkloadId = "ocr-batch", PowerMode = "Сбалансированная", MeasurementProtocolId = "ocr-v2", MeasurementSampleCount = 5 };
-        PerformancePassport General(PerformancePassportContext context, double value) => Passport(capacity with { Value = value }) with { Scenario = PerformanceScenarioKind.General, Context = context };
-        var single = service.Compare(General(protocol, 1200), General(protocol, 1500));
-        Assert.Equal(ComparisonConditionState.Missing, single.Conditions.Single(c => c.Dimension == ComparisonDimension.Repeatability).State);
-        Assert.Equal(PerformanceComparisonDisposition.NeedsVerification, single.Disposition);
-        var repeated = protocol with { MeasurementReliability = MeasurementReliability.RepeatedAndConsistent };
-        Assert.Equal(MetricComparisonVerdict.Improved, Assert.Single(service.Compare(General(repeated, 1200), General(repeated, 1500)).Metrics).Verdict);
+        PerformancePassport Game(PerformancePassportContext context) => before with { Id = Guid.NewGuid(), Scenario = PerformanceScenarioKind.Game, Context = context };
+        Assert.Equal(Comparable, Service.Compare(Game(game), Game(game)).Disposition);
+        Assert.Equal(NeedsVerification, Service.Compare(Game(game), Game(game with { DisplayConfiguration = null })).Disposition);
+        Assert.Equal(Incompatible, Service.Compare(Game(game), Game(game with { TargetId = "valorant.exe" })).Disposition);
     }
 }

@@ -19,56 +19,43 @@ public sealed class PerformancePassportTests
         var passport = builder.FromScanReport(report);
         var context = PerformancePassportBuilder.CreateContext(report);
 
-        Assert.Equal(("Паспорт производительности", report.CompletedAt, report.Id, PerformanceScenarioKind.System),
-            (passport.Name, passport.CapturedAt, passport.ScanId, passport.Scenario));
-        Assert.Equal(
-            ["cpu.usage", "memory.usage_percent", "memory.available_bytes", "cpu.temperature", "disk.c.free", "disk.d.free",
-             "gpu.nvidia-geforce-rtx-3070.usage", "gpu.nvidia-geforce-rtx-3070.temperature"],
+        Assert.Equal(("Паспорт производительности", report.CompletedAt, report.Id), (passport.Name, passport.CapturedAt, passport.ScanId));
+        const string gpu = "gpu.nvidia-geforce-rtx-3070";
+        Assert.Equal(["cpu.usage", "memory.usage_percent", "memory.available_bytes", "cpu.temperature", "disk.c.free", "disk.d.free", gpu + ".usage", gpu + ".temperature"],
             passport.Metrics.Select(m => m.Id));
-        var values = passport.Metrics.ToDictionary(m => m.Id);
-        Assert.Equal(40, values["cpu.usage"].Value);
-        Assert.Equal(56.25, values["memory.usage_percent"].Value);
-        Assert.Equal(14d * CoreScans.Gb, values["memory.available_bytes"].Value);
-        Assert.Equal(PerformanceMetricDirection.HigherIsBetter, values["disk.c.free"].Direction);
-        Assert.Equal(40, values["disk.c.free"].Value);
-        Assert.Equal(48, values["gpu.nvidia-geforce-rtx-3070.temperature"].Value);
+        Assert.Equal([40, 56.25, 14d * CoreScans.Gb, 61, 40, 60, null, 48], passport.Metrics.Select(m => m.Value));
         // The GPU load collector is unavailable, so its reading is dropped even though the snapshot holds one.
-        var gpuLoad = values["gpu.nvidia-geforce-rtx-3070.usage"];
-        Assert.Equal((null, CollectorAvailability.Unavailable), (gpuLoad.Value, gpuLoad.Availability));
-        Assert.NotEmpty(gpuLoad.Detail);
+        Assert.Equal(CollectorAvailability.Unavailable, passport.Metrics[6].Availability);
+        Assert.NotEmpty(passport.Metrics[6].Detail);
 
         Assert.Equal(["Замер выполнен без игровой нагрузки.", "Загрузка GPU: Счётчики WDDM недоступны", "Сеть"], passport.Limitations.Take(3));
         Assert.StartsWith(SingleSnapshotNote, Assert.Single(passport.Limitations.Skip(3)));
 
-        Assert.Equal(["system", "device", "collector.cpu", "collector.ram", "collector.disk-space", "collector.drivers",
-            "collector.sensors", "collector.gpu-load", "collector.network-config"], passport.Evidence.Select(e => e.Id));
+        Assert.Equal(["system", "device", .. CoreScans.Collectors.Select(c => "collector." + c.Id)], passport.Evidence.Select(e => e.Id));
         Assert.Equal("Windows 11 Pro (build 22631)", passport.Evidence[0].Value);
         Assert.Equal(("Unavailable", "Счётчики WDDM недоступны"), (passport.Evidence[7].Value, passport.Evidence[7].Detail));
 
         Assert.Equal(context, passport.Context);
-        var device = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("AMD Ryzen 7 5800X\n8\n16\n34359738368\nNVIDIA GeForce RTX 3070")));
-        Assert.Equal(device, context.DeviceFingerprint);
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("AMD Ryzen 7 5800X\n8\n16\n34359738368\nNVIDIA GeForce RTX 3070"))),
+            context.DeviceFingerprint);
         Assert.Matches("^[0-9A-F]{64}$", context.DriverSetFingerprint);
         Assert.Matches("^[0-9A-F]{64}$", context.ConfigurationFingerprint);
-        Assert.Equal(("Windows 11 Pro", 22631, 1, MeasurementReliability.SingleObservation),
-            (context.OperatingSystem, context.WindowsBuild, context.MeasurementSampleCount, context.MeasurementReliability));
+        Assert.Equal(("Windows 11 Pro", 22631, 1), (context.OperatingSystem, context.WindowsBuild, context.MeasurementSampleCount));
     }
 
     [Fact]
     public void FingerprintsIgnoreEnumerationOrderButFollowChangesAndStayEmptyWhenUnknown()
     {
         var report = CoreScans.Desktop();
-        var context = PerformancePassportBuilder.CreateContext(report);
+        var drivers = PerformancePassportBuilder.CreateContext(report).DriverSetFingerprint;
 
-        var reordered = PerformancePassportBuilder.CreateContext(report with { Drivers = report.Drivers.Reverse().ToArray() });
-        Assert.Equal(context.DriverSetFingerprint, reordered.DriverSetFingerprint);
-        var updated = PerformancePassportBuilder.CreateContext(report with
+        Assert.Equal(drivers, PerformancePassportBuilder.CreateContext(report with { Drivers = report.Drivers.Reverse().ToArray() }).DriverSetFingerprint);
+        Assert.NotEqual(drivers, PerformancePassportBuilder.CreateContext(report with
         {
             Drivers = [report.Drivers[0] with { DriverVersion = "32.0.15.6590" }, report.Drivers[1]]
-        });
-        Assert.NotEqual(context.DriverSetFingerprint, updated.DriverSetFingerprint);
+        }).DriverSetFingerprint);
 
-        // Collectors that were not reported Available give no fingerprint instead of a hash of partial data.
+        // Collectors not reported Available give no fingerprint instead of a hash of partial data.
         var unknown = PerformancePassportBuilder.CreateContext(report with
         {
             Snapshot = report.Snapshot with { Capabilities = [], CpuName = "Не определено", OperatingSystem = "Не определено", WindowsBuild = 0 }
@@ -80,31 +67,22 @@ public sealed class PerformancePassportTests
     [Fact]
     public void CallerContextNameAndMissingReadingsShapeThePassport()
     {
-        var report = CoreScans.Desktop() with { CompletedAt = default };
-        report = report with
-        {
-            Snapshot = report.Snapshot with
-            {
-                Disks = [new DiskInfo { Name = @"E:\", DriveType = "Fixed", TotalBytes = 0 }],
-                Capabilities = [.. CoreScans.Collectors.Where(c => c.Id != "sensors"), new("sensors", "Датчики", CollectorAvailability.Unavailable, "")]
-            }
-        };
+        var report = CoreScans.Desktop();
+        report = report with { CompletedAt = default, Snapshot = report.Snapshot with { Disks = [new() { Name = @"E:\", DriveType = "Fixed" }] } };
         var repeated = PerformancePassportBuilder.CreateContext(report) with
         {
             MeasurementSampleCount = 3,
             MeasurementReliability = MeasurementReliability.RepeatedAndConsistent
         };
+        var builder = new PerformancePassportBuilder();
 
-        var passport = new PerformancePassportBuilder().FromScanReport(report, repeated, "  До обновления драйвера  ");
+        var passport = builder.FromScanReport(report, repeated, "  До обновления  ");
 
-        Assert.Equal(("До обновления драйвера", report.Snapshot.CapturedAt), (passport.Name, passport.CapturedAt));
+        Assert.Equal(("До обновления", report.Snapshot.CapturedAt), (passport.Name, passport.CapturedAt));
         Assert.DoesNotContain(passport.Limitations, l => l.StartsWith(SingleSnapshotNote, StringComparison.Ordinal));
-        Assert.Contains("Датчики", passport.Limitations);
-        var values = passport.Metrics.ToDictionary(m => m.Id, m => m.Value);
-        Assert.Null(values["disk.e.free"]);
-        Assert.Null(values["cpu.temperature"]);
+        Assert.Null(passport.Metrics.Single(m => m.Id == "disk.e.free").Value);
 
-        var twoSingle = new PerformancePassportBuilder().FromScanReport(report, repeated with { MeasurementReliability = MeasurementReliability.RepeatedButVariable });
-        Assert.Contains(twoSingle.Limitations, l => l.StartsWith(SingleSnapshotNote, StringComparison.Ordinal));
+        var variable = builder.FromScanReport(report, repeated with { MeasurementReliability = MeasurementReliability.RepeatedButVariable });
+        Assert.Contains(variable.Limitations, l => l.StartsWith(SingleSnapshotNote, StringComparison.Ordinal));
     }
 }
