@@ -145,8 +145,8 @@ public sealed class ExperimentCenter : IExperimentCenter
     public PerformanceExperiment MarkRolledBack(PerformanceExperiment experiment, string? note = null)
     {
         ArgumentNullException.ThrowIfNull(experiment);
-        // Rollback is accepted from every status except Draft and Abandoned, including Completed,
-        // Invalid and an earlier RolledBack.
+        // Rollback is accepted from every status except Draft and Abandoned, including Evaluated,
+        // Invalidated and an earlier RolledBack.
         if (experiment.Status is ExperimentStatus.Draft or ExperimentStatus.Abandoned)
         {
             throw new InvalidOperationException("Нечего отмечать как откатанное.");
