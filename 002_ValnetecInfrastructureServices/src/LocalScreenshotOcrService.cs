@@ -63,7 +63,7 @@ public sealed class LocalScreenshotOcrService : IScreenshotOcrService
                 var confidence = page.GetMeanConfidence();
                 // Cancellation is checked only before and after recognition, not during it.
                 cancellationToken.ThrowIfCancellationRequested();
-                var analysis = ErrorAnalyzer.Analyze(text, ErrorAnalysisInputOrigin.Screenshot);
+                var analysis = ErrorAnalyzer.Analyze(text, ErrorAnalysisInputOrigin.LocalScreenshotOcr);
                 return new ScreenshotAnalysisResult { Availability = text.Length == 0 ? CollectorAvailability.NotApplicable : CollectorAvailability.Ok, Text = text, Confidence = confidence, Analysis = analysis, Recommendations = analysis.Recommendations, Detail = text.Length == 0 ? "Текст не распознан. Выберите чёткий скриншот с сообщением ошибки." : "Изображение обработано локально. OCR может ошибаться; сверяйте распознанный код с исходным изображением. Рекомендации — проверяемые гипотезы, а не диагноз оборудования." };
             }
             catch (Exception exception) when (exception is Tesseract.TesseractException or IOException or UnauthorizedAccessException or DllNotFoundException or BadImageFormatException or InvalidOperationException)
