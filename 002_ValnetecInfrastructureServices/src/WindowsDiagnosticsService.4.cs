@@ -127,18 +127,19 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
     private static async Task<CpuSample> SampleCpuAsync(CancellationToken ct)
     {
         const string name = "Загрузка CPU";
+        static CpuSample Unmeasured(string detail) => new(null, 0, new CollectorStatus("cpu", name, CollectorAvailability.Unavailable, detail));
         if (!GetSystemTimes(out var idleBefore, out var kernelBefore, out var userBefore))
-            return new CpuSample(null, 0, new CollectorStatus("cpu", name, CollectorAvailability.Unavailable, $"GetSystemTimes вернул ошибку {Marshal.GetLastWin32Error()}; загрузка CPU не измерена."));
+            return Unmeasured($"GetSystemTimes вернул ошибку {Marshal.GetLastWin32Error()}; загрузка CPU не измерена.");
         var watch = Stopwatch.StartNew();
         await Task.Delay(CpuSampleInterval, ct).ConfigureAwait(false);
         if (!GetSystemTimes(out var idleAfter, out var kernelAfter, out var userAfter))
-            return new CpuSample(null, 0, new CollectorStatus("cpu", name, CollectorAvailability.Unavailable, $"GetSystemTimes вернул ошибку {Marshal.GetLastWin32Error()}; загрузка CPU не измерена."));
+            return Unmeasured($"GetSystemTimes вернул ошибку {Marshal.GetLastWin32Error()}; загрузка CPU не измерена.");
         var elapsed = watch.Elapsed.TotalSeconds;
         // Kernel time already contains idle time, so busy time is kernel + user - idle.
         var total = kernelAfter.Value - kernelBefore.Value + (userAfter.Value - userBefore.Value);
         var idle = idleAfter.Value - idleBefore.Value;
         if (total == 0 || idle > total)
-            return new CpuSample(null, 0, new CollectorStatus("cpu", name, CollectorAvailability.Unavailable, "Счётчики GetSystemTimes не изменились за интервал; загрузка CPU не измерена."));
+            return Unmeasured("Счётчики GetSystemTimes не изменились за интервал; загрузка CPU не измерена.");
         return new CpuSample(100.0 * (total - idle) / total, elapsed, new CollectorStatus("cpu", name, CollectorAvailability.Available,
             $"GetSystemTimes: средняя загрузка всех логических процессоров за {elapsed.ToString("F2", CultureInfo.InvariantCulture)} с."));
     }
@@ -247,7 +248,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                     // An unready drive (empty reader, offline share) is listed with zero sizes,
                     // which the rules and the passport skip.
                     volumes.Add(drive.IsReady
-                        ? new DiskInfo { Name = drive.Name, VolumeLabel = drive.VolumeLabel, FileSystem = drive.DriveFormat, DriveType = drive.DriveType.ToString(), TotalBytes = drive.TotalSize, FreeBytes = drive.AvailableFreeSpace, IsSystem = isSystem, IsDirty = isDirty }
+                        ? new DiskInfo { Name = drive.Name, FileSystem = drive.DriveFormat, DriveType = drive.DriveType.ToString(), TotalBytes = drive.TotalSize, FreeBytes = drive.AvailableFreeSpace, IsSystem = isSystem, IsDirty = isDirty }
                         : new DiskInfo { Name = drive.Name, DriveType = drive.DriveType.ToString(), IsSystem = isSystem, IsDirty = isDirty });
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -337,12 +338,9 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
             var adapters = NetworkInterface.GetAllNetworkInterfaces().Select(adapter => new NetworkAdapterInfo
             {
                 Name = adapter.Name,
-                Description = adapter.Description,
                 Type = adapter.NetworkInterfaceType.ToString(),
                 Status = adapter.OperationalStatus.ToString(),
                 IsUp = adapter.OperationalStatus == OperationalStatus.Up,
-                // Windows reports -1 or 0 when the link speed is unknown.
-                SpeedBitsPerSecond = adapter.Speed > 0 ? adapter.Speed : null,
                 IpAddresses = adapter.GetIPProperties().UnicastAddresses.Select(address => address.Address.ToString()).ToArray()
             }).ToArray();
             return new NetworkCollection(adapters, new CollectorStatus("network-config", "Сетевые адаптеры", CollectorAvailability.Available, "NetworkInterface: состояние адаптеров и их адреса. Сетевые настройки не меняются."));

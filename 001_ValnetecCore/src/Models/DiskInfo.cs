@@ -7,7 +7,6 @@ namespace Valnetec.Core.Models;
 public sealed record DiskInfo
 {
     public string Name { get; init; } = "";
-    public string VolumeLabel { get; init; } = "";
     public string FileSystem { get; init; } = "";
     public string DriveType { get; init; } = "";
     public long TotalBytes { get; init; }

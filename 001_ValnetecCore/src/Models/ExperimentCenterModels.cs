@@ -33,7 +33,6 @@ public sealed record ExperimentChange
 {
     public string Id { get; init; } = "";
     public string Title { get; init; } = "";
-    public string Detail { get; init; } = "";
 }
 
 /// <summary>

@@ -7,10 +7,8 @@ namespace Valnetec.Core.Models;
 public sealed record NetworkAdapterInfo
 {
     public string Name { get; init; } = "";
-    public string Description { get; init; } = "";
     public string Type { get; init; } = "";
     public string Status { get; init; } = "";
     public bool IsUp { get; init; }
-    public long? SpeedBitsPerSecond { get; init; }
     public IReadOnlyList<string> IpAddresses { get; init; } = Array.Empty<string>();
 }
