@@ -117,6 +117,7 @@ public static class DpcLatencyService
                 CurrentLatencyUs = Math.Round(current, 1),
                 PeakLatencyUs = Math.Round(peak, 1),
                 AverageLatencyUs = Math.Round(avg, 1),
+                SampleCount = sampleCount,
                 Rating = rating,
                 StatusBadgeColor = badgeColor,
                 Verdict = verdict,

@@ -143,11 +143,14 @@ public static class NetworkSpeedTestService
             });
 
             await Task.WhenAll(tasks).ConfigureAwait(false);
+            // The duration is the transfer's, and cancelling ends the probe loop with it, so the
+            // loaded pings are only those taken under load.
+            dlSw.Stop();
+            downloadCts.Cancel();
 
             // Waiting for the probe loop before reading downloadLoadedPings ensures no probe is
             // still adding to the list while the median is taken.
             try { await pingLoadTask.ConfigureAwait(false); } catch { }
-            dlSw.Stop();
 
             // The 0.1 s floor keeps the rate finite if the stopwatch reads near zero. Bits are
             // divided by 1,000,000 (decimal megabits), while dlMb uses 1,048,576 (binary MiB). For
@@ -214,8 +217,9 @@ public static class NetworkSpeedTestService
                 if (string.IsNullOrEmpty(speedError)) speedError = ex.Message;
             }
 
-            try { await pingLoadTask.ConfigureAwait(false); } catch { }
             ulSw.Stop();
+            uploadCts.Cancel();
+            try { await pingLoadTask.ConfigureAwait(false); } catch { }
 
             double ulDuration = Math.Max(0.1, ulSw.Elapsed.TotalSeconds);
             ulMb = Math.Round(bytesSent / 1048576.0, 2);

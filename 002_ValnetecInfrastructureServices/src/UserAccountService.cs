@@ -196,7 +196,9 @@ public sealed class UserAccountService
         {
             // This builds the same default code as AddMissingProfileCodes, so an account without a
             // stored code still queries with the code the server was shown.
-            var syncCode = account.TelegramSyncCode ?? $"FQ-LINK-{account.Id:N}"[..16].ToUpperInvariant();
+            var syncCode = string.IsNullOrWhiteSpace(account.TelegramSyncCode)
+                ? $"FQ-LINK-{account.Id:N}"[..16].ToUpperInvariant()
+                : account.TelegramSyncCode;
             var uri = ServerUri($"api/telegram/sync-status?syncCode={Uri.EscapeDataString(syncCode)}&email={Uri.EscapeDataString(account.Email)}");
             using var response = await _http.GetAsync(uri, cancellationToken);
             if (response.IsSuccessStatusCode)

@@ -11,7 +11,8 @@ public static class SecurityCommandPolicy
         "shutdown", "restart", "reboot", "logoff", "logout", "hibernate", "sleep", "lock",
         "kill", "taskkill", "terminate", "close", "exec", "execute", "run", "cmd", "powershell",
         "shell", "script", "delete", "remove", "uninstall", "install", "format", "update",
-        "optimize", "debloat", "apply", "rollback", "registry", "reg", "boost", "clean"
+        "optimize", "debloat", "apply", "rollback", "registry", "reg", "boost", "clean",
+        "stop", "start", "set", "enable", "disable"
     ];
 
     /// <summary>

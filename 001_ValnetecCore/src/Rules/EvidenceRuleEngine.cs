@@ -271,7 +271,7 @@ public sealed class EvidenceRuleEngine : IEvidenceRuleEngine
     /// </summary>
     private static string Observed(EvidenceFact fact) => fact.NumericValue is { } number
         ? Number(number) + (string.IsNullOrWhiteSpace(fact.Unit) ? "" : " " + fact.Unit)
-        : fact.TextValue ?? "Не измерено";
+        : string.IsNullOrWhiteSpace(fact.TextValue) ? "Не измерено" : fact.TextValue;
     /// <summary>
     /// Invariant "G" formatting keeps the decimal point independent of the user's culture, e.g.
     /// 1073741824 or 15.5.

@@ -34,6 +34,10 @@ public sealed class EvidenceRuleTests
         Assert.Equal(("MEMORY-PRESSURE-EVIDENCE-001", 1, FindingSeverity.Warning, FindingConfidence.Confirmed),
             (finding.Id, finding.RuleVersion, finding.Severity, finding.Confidence));
         Assert.Equal(new EvidenceItem("Доступная RAM", "838860800 bytes", "GlobalMemoryStatusEx.ullAvailPhys"), finding.Evidence[1]);
+        // An unavailable collector leaves its facts without a value: they read as unmeasured.
+        var noRam = PerformanceEvidenceFactFactory.FromPassport(new PerformancePassportBuilder().FromScanReport(
+            CoreScans.Desktop(collectors: [new("ram", "Память", CollectorAvailability.Unavailable, "")])));
+        Assert.All(engine.Evaluate(EvidenceRuleCatalog.CreateDefault(), noRam)[0].Conditions, c => Assert.Equal("Не измерено", c.Observed));
 
         Assert.Throws<ArgumentException>(() => engine.Evaluate([EvidenceRuleCatalog.CreateDefault()[0] with { Version = 0 }], facts));
         var good = Condition("cpu.usage", GreaterThan, 90);

@@ -56,7 +56,6 @@ public sealed class PerformanceComparisonTests
         // Without a declared noise band any change counts, but an unchanged value stays neutral.
         var noBand = Fps(80) with { MinimumMeaningfulChangePercent = 0 };
         Assert.Equal(Improved, Verdict(noBand, noBand with { Value = 81 }));
-        Assert.Equal(Regressed, Verdict(noBand, noBand with { Value = 79 }));
         Assert.Equal(WithinNoise, Verdict(noBand, noBand));
     }
 

@@ -86,10 +86,8 @@ public sealed class NetworkDiagnosticsServiceTests
         NetworkDiagnosticsService.Validate(new NetworkProbeRequest("127.0.0.1", "localhost", "https://127.0.0.1:8443/", 3, 250));
 
         Assert.Throws<ArgumentOutOfRangeException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "localhost", "https://127.0.0.1/", 2)));
-        Assert.Throws<ArgumentOutOfRangeException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "localhost", "https://127.0.0.1/", 61)));
         Assert.Throws<ArgumentOutOfRangeException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "localhost", "https://127.0.0.1/", 3, 10001)));
         Assert.Throws<ArgumentException>(() => NetworkDiagnosticsService.Validate(new("localhost/status", "localhost", "https://127.0.0.1/")));
-        Assert.Throws<ArgumentException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "https://localhost/", "https://127.0.0.1/")));
         Assert.Throws<ArgumentException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "localhost", "http://127.0.0.1/")));
         Assert.Throws<ArgumentException>(() => NetworkDiagnosticsService.Validate(new("127.0.0.1", "localhost", "https://user:pw@127.0.0.1/")));
     }

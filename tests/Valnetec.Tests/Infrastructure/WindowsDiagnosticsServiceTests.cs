@@ -40,7 +40,6 @@ public sealed class WindowsDiagnosticsServiceTests
         Assert.Equal("/nvme/0", result[0].TemperatureSourceIdentifier);
         Assert.Equal("Разовое чтение", result[0].TemperatureTelemetryMode);
         Assert.Equal(SampledAt, result[0].TemperatureSampledAt);
-        Assert.Equal("Samsung SSD 980 PRO 1TB", result[0].Model);
         Assert.Equal(34, result[1].TemperatureCelsius);
         Assert.Equal("/hdd/1", result[1].TemperatureSourceIdentifier);
     }

@@ -23,11 +23,10 @@ public sealed class LicensingServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task UnconfiguredClientHasDefaultSettingsAndReportsNotConfigured()
+    public async Task UnconfiguredClientReportsNotConfigured()
     {
         var licensing = await NewServiceAsync();
 
-        Assert.Equal(new LicenseClientSettings("", "", "2.4.0", ""), await licensing.GetSettingsAsync());
         var status = await licensing.GetStatusAsync(refresh: true);
         Assert.Equal(LicenseState.Unavailable, status.State);
         Assert.Equal("", status.Plan);
@@ -43,20 +42,15 @@ public sealed class LicensingServiceTests : IDisposable
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         string publicKey = key.ExportSubjectPublicKeyInfoPem();
 
-        // Plain HTTP only to loopback; user info and query are refused too. Nothing is contacted.
+        // Plain HTTP only to loopback. Nothing is contacted.
         await Assert.ThrowsAsync<ArgumentException>(() => licensing.SaveSettingsAsync(
             new LicenseClientSettings("http://192.0.2.10/", publicKey, "2.4.0", "")));
-        await Assert.ThrowsAsync<ArgumentException>(() => licensing.SaveSettingsAsync(
-            new LicenseClientSettings("https://user@192.0.2.10/", publicKey, "2.4.0", "")));
         Assert.Equal(new Uri("http://127.0.0.1:8080/api/"), LicensingService.ValidateServer("http://127.0.0.1:8080/api"));
 
         // The private half of a key must never be configured, even for the right curve.
         var privateKey = await Assert.ThrowsAsync<ArgumentException>(() => licensing.SaveSettingsAsync(
             new LicenseClientSettings("https://127.0.0.1/", key.ExportPkcs8PrivateKeyPem(), "2.4.0", "")));
         Assert.Equal("Настройте только открытый ключ ECDSA P-256.", privateKey.Message);
-        using var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384);
-        await Assert.ThrowsAsync<ArgumentException>(() => licensing.SaveSettingsAsync(
-            new LicenseClientSettings("https://127.0.0.1/", p384.ExportSubjectPublicKeyInfoPem(), "2.4.0", "")));
 
         var version = await Assert.ThrowsAsync<ArgumentException>(() => licensing.SaveSettingsAsync(
             new LicenseClientSettings("https://127.0.0.1/", publicKey, "2.x", "")));

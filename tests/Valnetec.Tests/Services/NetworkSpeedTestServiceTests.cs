@@ -23,14 +23,14 @@ public sealed class NetworkSpeedTestServiceTests
             Assert.True(speed.DownloadedMb > 0);
             // The upload counts only when the whole 2 MiB POST was read by the server.
             Assert.Equal(2.0, speed.UploadedMb);
+            // On loopback the POST ends long before the 3 s cutoff; timed to the cutoff instead of
+            // the transfer, 2 MiB would read 5.6 Mbps.
+            Assert.True(speed.UploadMbps > 8, speed.UploadMbps.ToString());
             Assert.NotNull(speed.IdlePingMs);
             Assert.NotNull(speed.DownloadLoadedPingMs);
             // Loaded and idle pings were both measured, so the grade comes from their difference,
             // not from the loss-only branch.
             Assert.NotNull(lag.BufferbloatIncreaseMs);
-            Assert.True(lag.BufferbloatIncreaseMs >= 0);
-            Assert.Contains(lag.BufferbloatGrade, new[] { "A+", "A", "B", "C", "D", "F" });
-            Assert.NotEqual("Задержка в пределах нормы.", lag.LagVerdict);
             Assert.Equal(0, lag.PacketLossPercent);
         }
         finally

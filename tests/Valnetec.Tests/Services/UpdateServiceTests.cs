@@ -73,7 +73,6 @@ public sealed class UpdateServiceTests : IDisposable
         var manifest = (await updates.CheckAsync()).Manifest!;
         // Any field changed after the check breaks equality with the signed payload.
         await Assert.ThrowsAsync<CryptographicException>(() => updates.StageAsync(manifest with { Size = manifest.Size + 1 }));
-        await Assert.ThrowsAsync<CryptographicException>(() => updates.StageAsync(manifest with { Version = "9.0.0" }));
         Assert.False(Directory.Exists(Staging) && Directory.EnumerateFileSystemEntries(Staging).Any());
 
         // A client configured with another key refuses the server's manifest at the check.

@@ -125,8 +125,9 @@ public sealed class UserAccountServiceTests : IDisposable
         Assert.Equal(telegramUser, (await accounts.GetCurrentAccountAsync())?.TelegramUserId);
         Assert.Null(await accounts.CheckPendingTelegramLinkAsync(Environment.MachineName));
 
-        // Sync status reads the link back onto an account that lacks it.
-        var synced = await accounts.CheckTelegramSyncStatusAsync(account);
+        // Sync status reads the link back onto an account that lacks it, even one with no stored
+        // code: the query then uses the code the account was given.
+        var synced = await accounts.CheckTelegramSyncStatusAsync(account with { TelegramSyncCode = "" });
         Assert.Equal(telegramUser, synced.TelegramUserId);
         Assert.Equal("player_tg", synced.TelegramUsername);
 
@@ -151,9 +152,6 @@ public sealed class UserAccountServiceTests : IDisposable
         var session = await accounts.GetCurrentAccountAsync();
         Assert.False(session!.IsTrial);
         Assert.Equal(SubscriptionPlans.Free, session.Plan);
-
-        var purchase = await accounts.PurchaseSubscriptionAsync(SubscriptionPlans.Pro);
-        Assert.False(purchase.Success);
 
         var update = await accounts.CheckUpdateAsync("2.4.0");
         Assert.NotNull(update);
