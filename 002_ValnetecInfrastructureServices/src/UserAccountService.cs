@@ -194,11 +194,9 @@ public sealed class UserAccountService
     {
         try
         {
-            // This builds the same default code as AddMissingProfileCodes, so an account without a
-            // stored code still queries with the code the server was shown.
-            var syncCode = string.IsNullOrWhiteSpace(account.TelegramSyncCode)
-                ? $"FQ-LINK-{account.Id:N}"[..16].ToUpperInvariant()
-                : account.TelegramSyncCode;
+            // AddMissingProfileCodes gives an account without a stored code the same default code
+            // the server was shown.
+            var syncCode = AddMissingProfileCodes(account).TelegramSyncCode;
             var uri = ServerUri($"api/telegram/sync-status?syncCode={Uri.EscapeDataString(syncCode)}&email={Uri.EscapeDataString(account.Email)}");
             using var response = await _http.GetAsync(uri, cancellationToken);
             if (response.IsSuccessStatusCode)
