@@ -959,14 +959,14 @@ public sealed class LocalErrorAnalysisService : ILocalErrorAnalysisService
     /// The prefix group before the code is optional and is not captured. It only lets the match
     /// start at phrases like "device manager", up to 120 characters earlier. The code itself has
     /// two accepted shapes: a bracketed "(Code 43)" / "(код 43)", or a keyword followed by an
-    /// optional ':' or '='. Besides code and код, the keywords include ошибка and error. Only Match
-    /// is used, so only the first hit counts. [1-9]\d* rejects zero and leading zeros: "Code 0" and
-    /// "code 043" give nothing. Any keyword-plus-number counts, so "error 30005" yields code
-    /// "30005" and falls through to the generic device rule. Singleline lets the 120-character gap
-    /// cross line breaks in pasted multi-line text.
+    /// optional ':' or '='. Besides code and код, the keywords include ошибка and error, which take
+    /// only a one- or two-digit number, as Device Manager codes are: "ошибка 43" counts, while an
+    /// update or application "error 30005" does not. Only Match is used, so only the first hit
+    /// counts. [1-9]\d* rejects zero and leading zeros: "Code 0" and "code 043" give nothing.
+    /// Singleline lets the 120-character gap cross line breaks in pasted multi-line text.
     /// </summary>
     private static readonly Regex PnpProblem = new(
-        @"(?:(?:this\s+device\s+cannot\s+start|диспетчер\s+устройств|код\s+устройства|device\s+manager).{0,120}?)?(?:\(\s*(?:code|код)\s*(?<code>[1-9]\d*)\s*\)|(?:\b(?:code|код|ошибка|error)\s*[:=]?\s*|\b(?:code|код))(?<code>[1-9]\d*)\b)",
+        @"(?:(?:this\s+device\s+cannot\s+start|диспетчер\s+устройств|код\s+устройства|device\s+manager).{0,120}?)?(?:\(\s*(?:code|код)\s*(?<code>[1-9]\d*)\s*\)|(?:\b(?:code|код)\s*[:=]?\s*|\b(?:code|код))(?<code>[1-9]\d*)\b|\b(?:ошибка|error)\s*[:=]?\s*(?<code>[1-9]\d?)\b)",
         RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -74,7 +74,7 @@ public sealed class PerformanceComparisonService : IPerformanceComparisonService
             Condition(ComparisonDimension.Power,
                 RequiresPower(before.Scenario, after.Scenario, before.Context, after.Context, repeatableSystemProtocol),
                 before.Context.PowerMode, after.Context.PowerMode, policy,
-                "Питание и профиль производительности совпадают.", allowDeclaredDifference: true),
+                "Питание и профиль производительности совпадают.", allowDeclaredDifference: !repeatableSystemProtocol),
             Condition(ComparisonDimension.DriverSet, true,
                 before.Context.DriverSetFingerprint, after.Context.DriverSetFingerprint, policy,
                 "Набор драйверов совпадает либо его изменение заявлено в эксперименте.", allowDeclaredDifference: true),

@@ -94,5 +94,11 @@ public sealed class PerformanceComparisonTests
         Assert.Equal(Comparable, Service.Compare(Game(game), Game(game)).Disposition);
         Assert.Equal(NeedsVerification, Service.Compare(Game(game), Game(game with { DisplayConfiguration = null })).Disposition);
         Assert.Equal(Incompatible, Service.Compare(Game(game), Game(game with { TargetId = "valorant.exe" })).Disposition);
+
+        // A system capacity result needs the same power mode; declaring the difference cannot waive it.
+        var system = Machine with { WorkloadId = "cinebench", MeasurementProtocolId = "r23", MeasurementSampleCount = 3, MeasurementReliability = MeasurementReliability.RepeatedAndConsistent, PowerMode = "Сбалансированная" };
+        PerformancePassport Capacity(PerformancePassportContext context) => Passport(Fps(80) with { Kind = PerformanceMetricKind.Capacity }) with { Id = Guid.NewGuid(), Scenario = PerformanceScenarioKind.General, Context = context };
+        Assert.Equal(Incompatible, Service.Compare(Capacity(system), Capacity(system with { PowerMode = "Высокая производительность" }),
+            new() { AllowedDifferences = [ComparisonDimension.Power] }).Disposition);
     }
 }
