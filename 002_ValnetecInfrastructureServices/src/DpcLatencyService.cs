@@ -18,10 +18,11 @@ public static class DpcLatencyService
     private static double _lastMeasuredPeak;
 
     /// <summary>
-    /// Measures how far each of sampleCount 1 ms sleeps overshoots. The run takes at least
-    /// sampleCount ms plus the 50 ms counter window, so the default 300 takes about 0.35 s or more.
+    /// Measures how far each of sampleCount sleeps of intervalMs overshoots. The run takes at least
+    /// sampleCount × intervalMs plus the 50 ms counter window, so the default 300 × 1 ms takes about
+    /// 0.35 s or more.
     /// </summary>
-    public static async Task<DpcLatencySnapshot> MeasureDpcLatencyAsync(int sampleCount = 300, CancellationToken cancellationToken = default)
+    public static async Task<DpcLatencySnapshot> MeasureDpcLatencyAsync(int sampleCount = 300, CancellationToken cancellationToken = default, int intervalMs = 1)
     {
         return await Task.Run(async () =>
         {
@@ -37,8 +38,8 @@ public static class DpcLatencyService
                 // Замер задержки пробуждения потока по таймеру QPC
                 long t0 = Stopwatch.GetTimestamp();
                 
-                // Запрос паузы 1 мс
-                Thread.Sleep(1);
+                // Запрос паузы intervalMs мс
+                Thread.Sleep(intervalMs);
                 
                 long t1 = Stopwatch.GetTimestamp();
                 
@@ -46,9 +47,9 @@ public static class DpcLatencyService
                 // of 12,500 ticks is 1250 µs, which gives 250 µs of latency.
                 double elapsedMicroseconds = ((t1 - t0) * 1000000.0) / stopwatchFreq;
                 
-                // Базовый отрезок 1 мс = 1000 мкс. Реальное отклонение планировщика ядра:
-                double latencyMicros = elapsedMicroseconds - 1000.0;
-                // A wake-up at or before the 1 ms mark counts as 0 instead of a negative value, so
+                // Базовый отрезок intervalMs мс = intervalMs × 1000 мкс. Реальное отклонение планировщика ядра:
+                double latencyMicros = elapsedMicroseconds - intervalMs * 1000.0;
+                // A wake-up at or before the interval's end counts as 0 instead of a negative value, so
                 // it cannot pull the average down.
                 if (latencyMicros < 0) latencyMicros = 0;
                 samples.Add(latencyMicros);
@@ -63,10 +64,10 @@ public static class DpcLatencyService
             _lastMeasuredPeak = Math.Max(_lastMeasuredPeak, peak);
 
             // Снимаем реальную загрузку системных прерываний DPC/ISR
-            double dpcTime = 0.50;
-            double interruptTime = 0.30;
-            // Any counter failure, such as a missing category or no access, leaves the starting
-            // values above in place.
+            double? dpcTime = null;
+            double? interruptTime = null;
+            // Any counter failure, such as a missing category or no access, leaves both shares
+            // unmeasured (null).
             try
             {
                 using var dpcCounter = new PerformanceCounter("Processor", "% DPC Time", "_Total");
@@ -137,7 +138,7 @@ public static class DpcLatencyService
     {
         var list = new System.Collections.Generic.List<string>();
         // Any failure starting or reading driverquery is swallowed, including cancellation, and
-        // the fixed list below is returned.
+        // the drivers matched so far, possibly none, are returned.
         try
         {
             var psi = new ProcessStartInfo
@@ -170,21 +171,13 @@ public static class DpcLatencyService
             }
         }
         catch { }
-
-        // When no line matched, this fixed list is returned.
-        if (list.Count == 0)
-        {
-            list.Add("nvlddmkm.sys (NVIDIA Kernel Display Driver)");
-            list.Add("ndis.sys (Network Driver Interface Specification)");
-            list.Add("stornvme.sys (NVMe Driver)");
-        }
         return list;
     }
 
     public static async Task<DpcLatencySnapshot> MeasureLatencyAsync(int sampleCount = 300, int intervalMs = 1, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         progress?.Report($"Выполняется {sampleCount} калиброванных замеров таймера ядра QPC…");
-        return await MeasureDpcLatencyAsync(sampleCount, cancellationToken);
+        return await MeasureDpcLatencyAsync(sampleCount, cancellationToken, intervalMs);
     }
 }
 

@@ -243,7 +243,9 @@ public static class NetworkQosService
         // Сопоставление первичного IP с пресетом DNS
         var dnsPreset = winnerCandidate.Item2 == "1.1.1.1" ? "cloudflare" :
                         winnerCandidate.Item2 == "8.8.8.8" ? "google" : 
-                        winnerCandidate.Item2 == "77.88.8.8" ? "yandex" : "cloudflare";
+                        winnerCandidate.Item2 == "77.88.8.8" ? "yandex" :
+                        winnerCandidate.Item2 == "9.9.9.9" ? "quad9" :
+                        winnerCandidate.Item2 == "94.140.14.14" ? "adguard" : "cloudflare";
 
         var applyResult = await NetworkRepairService.SetDnsServerAsync(dnsPreset, null, progress, cancellationToken).ConfigureAwait(false);
 

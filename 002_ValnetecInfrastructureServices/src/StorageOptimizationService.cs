@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -40,6 +41,11 @@ namespace Valnetec.Infrastructure.Services
     /// </summary>
     public static class StorageOptimizationService
     {
+        // Shown instead of a verdict when fsutil gave no text, so an unread setting is never
+        // reported as optimized.
+        private const string NotQueried = "Не удалось получить значение через fsutil: параметр не проверен.";
+        private const string NotQueriedBadge = "НЕ ПРОВЕРЕНО";
+
         /// <summary>
         /// Выполняет полный параметрический аудит скоростных характеристик файловой системы накопителей и квоты свободных блоков.
         /// </summary>
@@ -55,12 +61,13 @@ namespace Valnetec.Infrastructure.Services
             critical.Add(new StorageFindingItem(
                 "trim",
                 "Статус команды TRIM для SSD",
+                trimQuery.Length == 0 ? NotQueried :
                 isTrimDisabled 
                     ? "ВНИМАНИЕ: Команда TRIM отключена в Windows! Ячейки памяти SSD не очищаются после удаления файлов, что ведёт к катастрофической деградации скорости записи." 
                     : "Команда TRIM активна (DisableDeleteNotify = 0). Контроллер SSD своевременно получает команды освобождения блоков.",
                 true,
                 isTrimDisabled,
-                isTrimDisabled ? "КРИТИЧЕСКИ: ОТКЛЮЧЕН" : "АКТИВЕН И ПРОВЕРЕН ✔\uFE0F",
+                trimQuery.Length == 0 ? NotQueriedBadge : isTrimDisabled ? "КРИТИЧЕСКИ: ОТКЛЮЧЕН" : "АКТИВЕН И ПРОВЕРЕН ✔\uFE0F",
                 "Включить TRIM и отправить ReTrim",
                 "TRIM передаёт контроллеру накопителя информацию о неиспользуемых LBA-секторах для фоновой сборки мусора (Garbage Collection)."
             ));
@@ -72,31 +79,35 @@ namespace Valnetec.Infrastructure.Services
             critical.Add(new StorageFindingItem(
                 "8dot3name",
                 "Генерация коротких имён NTFS (8.3 Names)",
+                dot3Query.Length == 0 ? NotQueried :
                 is8dot3Enabled 
                     ? "Устаревшая генерация DOS-имён 8.3 включена. В папках современных игр (Steam, Epic) с десятками тысяч файлов это создаёт вторичные записи в MFT и замедляет доступ к файлам на 15–25%." 
                     : "Генерация имён 8.3 отключена (disable8dot3 = 1). Таблица MFT работает в высокопроизводительном режиме.",
                 true,
                 is8dot3Enabled,
-                is8dot3Enabled ? "РЕКОМЕНДУЕТСЯ ОТКЛЮЧИТЬ" : "ОПТИМИЗИРОВАНО ✔\uFE0F",
+                dot3Query.Length == 0 ? NotQueriedBadge : is8dot3Enabled ? "РЕКОМЕНДУЕТСЯ ОТКЛЮЧИТЬ" : "ОПТИМИЗИРОВАНО ✔\uFE0F",
                 "Отключить генерацию имён 8.3",
                 "При каждом обращении к файловой системе NTFS вынуждена рассчитывать уникальные 8-символьные псевдонимы для обратной совместимости с MS-DOS."
             ));
 
             // 3. Верификация LastAccess Timestamps (обновление времени последнего открытия файла)
             var lastAccessQuery = await QueryFsutilBehaviorAsync("disablelastaccess", ct);
-            // A reported value of 0 or 2 marks last-access updates as active. Only 1 is treated as
-            // optimized.
-            bool isLastAccessEnabled = lastAccessQuery.Contains("0") || lastAccessQuery.Contains("disablelastaccess = 0") || lastAccessQuery.Contains("disablelastaccess = 2");
+            // The value after "=" is read in any case, decimal or hex. A clear bit 0 (0, 2,
+            // 0x80000000, 0x80000002) marks last-access updates as active; a set bit 0 (1, 3, ...)
+            // is treated as optimized.
+            var lastAccessValue = Regex.Match(lastAccessQuery, @"disablelastaccess\s*=\s*(0x[0-9a-f]+|\d+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            bool isLastAccessEnabled = lastAccessValue.Length > 0 && (Convert.ToInt64(lastAccessValue, lastAccessValue.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? 16 : 10) & 1) == 0;
 
             critical.Add(new StorageFindingItem(
                 "lastaccess",
                 "Запись времени последнего доступа к файлам",
+                lastAccessQuery.Length == 0 ? NotQueried :
                 isLastAccessEnabled 
                     ? "Windows записывает метку времени в атрибуты файла при каждом чтении. При загрузке игровых текстур и уровней это создаёт тысячи паразитных операций записи на SSD." 
                     : "Обновление времени доступа отключено (disablelastaccess = 1). Чтение файлов не создаёт операций записи.",
                 true,
                 isLastAccessEnabled,
-                isLastAccessEnabled ? "ТРЕБУЕТСЯ ОПТИМИЗАЦИЯ" : "ОПТИМИЗИРОВАНО ✔\uFE0F",
+                lastAccessQuery.Length == 0 ? NotQueriedBadge : isLastAccessEnabled ? "ТРЕБУЕТСЯ ОПТИМИЗАЦИЯ" : "ОПТИМИЗИРОВАНО ✔\uFE0F",
                 "Отключить запись времени доступа",
                 "Устраняет избыточные циклы перезаписи ячеек памяти NAND и снижает задержку операций дискового I/O."
             ));
@@ -168,21 +179,18 @@ namespace Valnetec.Infrastructure.Services
             {
                 case "trim":
                     // The setting change runs before the ReTrim, and both run one after the other
-                    // on the same token. The exit codes are never read.
-                    await RunCmdAsync("fsutil behavior set DisableDeleteNotify 0", ct);
+                    // on the same token.
+                    var trimEnabled = await RunCmdAsync("fsutil behavior set DisableDeleteNotify 0", ct);
                     // Триггер ReTrim системного тома C через PowerShell
-                    await RunPowerShellAsync("Optimize-Volume -DriveLetter C -ReTrim -Verbose", ct);
-                    // Returns true once the commands have run, whatever fsutil or PowerShell
-                    // reported.
-                    return true;
+                    var retrimmed = await RunPowerShellAsync("Optimize-Volume -DriveLetter C -ReTrim -Verbose", ct);
+                    // True only when both fsutil and PowerShell exited with code 0.
+                    return trimEnabled && retrimmed;
 
                 case "8dot3name":
-                    await RunCmdAsync("fsutil behavior set disable8dot3 1", ct);
-                    return true;
+                    return await RunCmdAsync("fsutil behavior set disable8dot3 1", ct);
 
                 case "lastaccess":
-                    await RunCmdAsync("fsutil behavior set disablelastaccess 1", ct);
-                    return true;
+                    return await RunCmdAsync("fsutil behavior set disablelastaccess 1", ct);
 
                 case "temp_junk":
                     // The cleanup result is always true, even when no file was deleted.
@@ -191,8 +199,7 @@ namespace Valnetec.Infrastructure.Services
                 case "retrim_all":
                     // The script is passed inside double quotes, so it uses only single quotes.
                     // Without a shell in between, $_ reaches PowerShell unchanged.
-                    await RunPowerShellAsync("Get-Volume | Where-Object { $_.DriveType -eq 'Fixed' } | Optimize-Volume -ReTrim -ErrorAction SilentlyContinue", ct);
-                    return true;
+                    return await RunPowerShellAsync("Get-Volume | Where-Object { $_.DriveType -eq 'Fixed' } | Optimize-Volume -ReTrim -ErrorAction SilentlyContinue", ct);
 
                 case "write_cache":
                     // Nothing is changed for this id. It reports success so that callers treat it
@@ -209,14 +216,14 @@ namespace Valnetec.Infrastructure.Services
         /// </summary>
         public static async Task<int> ApplyAllCriticalStorageFixesAsync(CancellationToken ct = default)
         {
-            // The counter goes up for every fix that returns without throwing. The helpers catch
-            // their own errors, so it counts attempts, not settings that actually changed.
+            // The counter goes up for every fix that reports success. Cancellation ends the batch
+            // instead of moving on to the next fix.
             int applied = 0;
-            try { await FixFindingAsync("trim", ct); applied++; } catch { }
-            try { await FixFindingAsync("8dot3name", ct); applied++; } catch { }
-            try { await FixFindingAsync("lastaccess", ct); applied++; } catch { }
-            try { await FixFindingAsync("temp_junk", ct); applied++; } catch { }
-            try { await FixFindingAsync("retrim_all", ct); applied++; } catch { }
+            try { if (await FixFindingAsync("trim", ct)) applied++; } catch (Exception ex) when (ex is not OperationCanceledException) { }
+            try { if (await FixFindingAsync("8dot3name", ct)) applied++; } catch (Exception ex) when (ex is not OperationCanceledException) { }
+            try { if (await FixFindingAsync("lastaccess", ct)) applied++; } catch (Exception ex) when (ex is not OperationCanceledException) { }
+            try { if (await FixFindingAsync("temp_junk", ct)) applied++; } catch (Exception ex) when (ex is not OperationCanceledException) { }
+            try { if (await FixFindingAsync("retrim_all", ct)) applied++; } catch (Exception ex) when (ex is not OperationCanceledException) { }
             return applied;
         }
 
@@ -246,13 +253,14 @@ namespace Valnetec.Infrastructure.Services
             }
             catch
             {
-                // Any failure to start or read the tool yields no text. The callers' Contains
-                // checks then match nothing, and the setting is reported as not needing a fix.
+                // Any failure to start or read the tool yields no text, and the audit then reports
+                // the setting as not checked.
                 return string.Empty;
             }
         }
 
-        private static async Task RunCmdAsync(string command, CancellationToken ct)
+        /// <summary>True when the command started and exited with code 0; cancellation is thrown.</summary>
+        private static async Task<bool> RunCmdAsync(string command, CancellationToken ct)
         {
             try
             {
@@ -263,15 +271,17 @@ namespace Valnetec.Infrastructure.Services
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                // Output is not redirected and the exit code is ignored. Only completion is
-                // awaited.
+                // Output is not redirected; completion and the exit code are awaited.
                 using var p = Process.Start(psi);
-                if (p != null) await p.WaitForExitAsync(ct);
+                if (p == null) return false;
+                await p.WaitForExitAsync(ct);
+                return p.ExitCode == 0;
             }
-            catch { }
+            catch (Exception ex) when (ex is not OperationCanceledException) { return false; }
         }
 
-        private static async Task RunPowerShellAsync(string script, CancellationToken ct)
+        /// <summary>True when PowerShell started and exited with code 0; cancellation is thrown.</summary>
+        private static async Task<bool> RunPowerShellAsync(string script, CancellationToken ct)
         {
             try
             {
@@ -283,9 +293,11 @@ namespace Valnetec.Infrastructure.Services
                     CreateNoWindow = true
                 };
                 using var p = Process.Start(psi);
-                if (p != null) await p.WaitForExitAsync(ct);
+                if (p == null) return false;
+                await p.WaitForExitAsync(ct);
+                return p.ExitCode == 0;
             }
-            catch { }
+            catch (Exception ex) when (ex is not OperationCanceledException) { return false; }
         }
 
         /// <summary>

@@ -86,8 +86,11 @@ public static class SystemDebloatService
                 {
                     await pSet.WaitForExitAsync(cancellationToken);
                 }
+                // A scheme powercfg did not activate, such as the template GUID after a failed
+                // duplicate, fails the run through the catch below instead of being reported active.
+                if (pSet is null || pSet.ExitCode != 0)
+                    throw new InvalidOperationException($"powercfg не активировал схему {activeGuid}.");
                 
-                // Logged even when pSet was null or powercfg returned an error code.
                 log.Add($"✓ Схема питания переведена на: {activeName} (GUID: {activeGuid})");
 
                 // Шаг 3: Отключение парковки ядер CPU (Core Parking) и фиксация минимального состояния процессора на 100%
@@ -334,7 +337,10 @@ public static class SystemDebloatService
                 count++;
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            log.Add($"ℹ️ WER: {ex.Message}");
+        }
 
         return new DebloatExecutionResult
         {

@@ -66,11 +66,12 @@ public sealed class UpdateService(
         try
         {
         LicenseClientSettings settings = await licensing.GetSettingsAsync(ct);
-        if (checkedEnvelope is null) throw new InvalidOperationException("Сначала проверьте подписанный манифест.");
+        // Read once, so a check running meanwhile cannot swap the envelope written beside the package.
+        if (checkedEnvelope is not { } envelope) throw new InvalidOperationException("Сначала проверьте подписанный манифест.");
         // The caller's manifest is trusted only if it equals the payload re-verified from the
         // envelope kept by CheckAsync; record equality compares every field, so any edit made
         // after the check is rejected.
-        if (SignedPayload.Verify<UpdateManifest>(checkedEnvelope, settings.PublicKeyPem) != manifest)
+        if (SignedPayload.Verify<UpdateManifest>(envelope, settings.PublicKeyPem) != manifest)
             throw new CryptographicException("Параметры пакета изменены после проверки подписи.");
         ValidateManifest(manifest, settings);
         // Equal versions count as a rollback too, so a package is staged only when strictly newer
@@ -110,7 +111,7 @@ public sealed class UpdateService(
             // The target is replaced only after hash, signature and, for rules, schema checks
             // pass; a failure leaves the partial file to be removed in finally.
             File.Move(temp, target, true);
-            await File.WriteAllTextAsync(target + ".manifest.json", JsonSerializer.Serialize(checkedEnvelope), ct);
+            await File.WriteAllTextAsync(target + ".manifest.json", JsonSerializer.Serialize(envelope), ct);
             return new(manifest.Version, target, manifest.Kind, "Пакет скачан и проверен. Установка выполняется отдельно после проверки подписи издателя Windows.");
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
@@ -194,6 +195,8 @@ public sealed class UpdateService(
             lockedFile = null;
             TelemetryDirectoryLease directories = lockedDirectory;
             lockedDirectory = null;
+            // Read before the task below can dispose the process.
+            int installerId = installer.Id;
             // The task runs unobserved and releases the locks only after the installer exits, so
             // the gate is freed at once but the package stays locked.
             _ = Task.Run(async () =>
@@ -206,7 +209,7 @@ public sealed class UpdateService(
                     installer.Dispose();
                 }
             });
-            return new(true, "Открыт Windows Installer. Продолжите установку в его окне; необходимость перезагрузки покажет установщик.", installer.Id);
+            return new(true, "Открыт Windows Installer. Продолжите установку в его окне; необходимость перезагрузки покажет установщик.", installerId);
         }
         finally { lockedFile?.Dispose(); lockedDirectory?.Dispose(); gate.Release(); }
     }

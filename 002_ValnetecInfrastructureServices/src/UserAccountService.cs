@@ -202,7 +202,7 @@ public sealed class UserAccountService
             if (response.IsSuccessStatusCode)
             {
                 var root = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken);
-                // Only a confirmed link changes the session; an unlinked answer, error or bad body
+                // A confirmed link or an unlinked answer changes the session; an error or bad body
                 // returns the account unchanged.
                 if (root.TryGetProperty("isLinked", out var isLinkedEl) && isLinkedEl.GetBoolean())
                 {
@@ -211,6 +211,13 @@ public sealed class UserAccountService
                     var updated = account with { TelegramUserId = tgId, TelegramUsername = tgName };
                     await SaveSessionAsync(updated, cancellationToken);
                     return updated;
+                }
+                // The user unlinked Telegram in the bot, so the stale link is cleared locally too.
+                if (isLinkedEl.ValueKind == JsonValueKind.False)
+                {
+                    var unlinked = account with { TelegramUserId = null, TelegramUsername = null };
+                    await SaveSessionAsync(unlinked, cancellationToken);
+                    return unlinked;
                 }
             }
         }

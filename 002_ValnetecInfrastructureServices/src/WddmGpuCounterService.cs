@@ -51,9 +51,10 @@ public sealed class WddmGpuCounterService
                 {
                     ct.ThrowIfCancellationRequested();
                     // The first read of a rate counter only sets its baseline. Instances that
-                    // vanish after listing are skipped.
-                    try { var c = new PerformanceCounter("GPU Engine", "Utilization Percentage", name, true); _ = c.NextValue(); counters.Add((name, c)); }
-                    catch (InvalidOperationException) { }
+                    // vanish after listing are skipped, and their counter is released.
+                    PerformanceCounter? c = null;
+                    try { c = new PerformanceCounter("GPU Engine", "Utilization Percentage", name, true); _ = c.NextValue(); counters.Add((name, c)); }
+                    catch (InvalidOperationException) { c?.Dispose(); }
                 }
                 // The second reads measure load over this 300 ms window.
                 await Task.Delay(300, ct).ConfigureAwait(false);

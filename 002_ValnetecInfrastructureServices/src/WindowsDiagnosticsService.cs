@@ -41,7 +41,11 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                             // publisher lookup. Non-string values are skipped.
                             if (key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is not string command) continue;
                             var (publisher, publisherDetail) = DescribeStartupCommand(command);
-                            var enabled = bucket.IsRunOnce ? true : ReadStartupApproval(hive, view, bucket.Name, valueName);
+                            // Approval of a machine-wide Run entry seen in the 32-bit view is kept
+                            // in the native view's separate Run32 bucket.
+                            var enabled = bucket.IsRunOnce ? true : hive == RegistryHive.LocalMachine && view == RegistryView.Registry32 && Environment.Is64BitOperatingSystem
+                                ? ReadStartupApproval(hive, RegistryView.Registry64, "Run32", valueName)
+                                : ReadStartupApproval(hive, view, bucket.Name, valueName);
                             var scope = hive == RegistryHive.CurrentUser ? "Текущий пользователь" : "Все пользователи";
                             entries.Add(new StartupEntry
                             {
@@ -78,7 +82,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
     {
         var entries = new List<StartupEntry>();
         var failedFolderReads = 0;
-        var folders = new[] { (Path: Environment.GetFolderPath(Environment.SpecialFolder.Startup), Scope: "Текущий пользователь"), (Path: Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Scope: "Все пользователи") };
+        var folders = new[] { (Path: Environment.GetFolderPath(Environment.SpecialFolder.Startup), Scope: "Текущий пользователь", Hive: RegistryHive.CurrentUser), (Path: Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Scope: "Все пользователи", Hive: RegistryHive.LocalMachine) };
         foreach (var folder in folders)
         {
             ct.ThrowIfCancellationRequested();
@@ -98,9 +102,9 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                     if (name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
                     var resolved = TryReadStartupFolderTarget(file);
                     var (publisher, publisherDetail) = DescribeStartupCommand(resolved ?? file);
-                    // Approval is always read from the current-user StartupFolder key, for both
-                    // the per-user and the common folder, and only in the native registry view.
-                    var enabled = ReadStartupApproval(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32, "StartupFolder", name);
+                    // Approval is read from the StartupFolder key of the folder's own hive, the
+                    // machine hive for the common folder, and only in the native registry view.
+                    var enabled = ReadStartupApproval(folder.Hive, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32, "StartupFolder", name);
                     // For a file that fails the safe-tree check, the detail text replaces the
                     // publisher and approval information with an inventory-only notice, though
                     // publisher and approval are still filled in.

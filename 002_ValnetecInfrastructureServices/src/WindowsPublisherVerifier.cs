@@ -40,11 +40,11 @@ public static class WindowsPublisherVerifier
             {
                 Size = (uint)Marshal.SizeOf<WinTrustData>(),
                 UiChoice = 2,
-                RevocationChecks = cacheOnly ? 0u : 1u,
+                RevocationChecks = 1u,
                 UnionChoice = 1,
                 FileInfo = fileInfoPtr,
                 StateAction = 1,
-                ProviderFlags = cacheOnly ? 0x1000u : 0x80u
+                ProviderFlags = cacheOnly ? 0x1080u : 0x80u
             };
             try
             {

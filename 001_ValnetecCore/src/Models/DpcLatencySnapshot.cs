@@ -18,8 +18,9 @@ public sealed record DpcLatencySnapshot
     public string Rating { get; init; } = "Идеально";
     public string StatusBadgeColor { get; init; } = "#2B8A3E";
     public string Verdict { get; init; } = "";
-    public double DpcPercentTime { get; init; }
-    public double InterruptPercentTime { get; init; }
+    /// <summary>Null when the Windows counters could not be read.</summary>
+    public double? DpcPercentTime { get; init; }
+    public double? InterruptPercentTime { get; init; }
     public IReadOnlyList<string> CulpritDriversDetected { get; init; } = [];
 
 

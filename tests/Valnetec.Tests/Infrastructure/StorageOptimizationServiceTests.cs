@@ -28,6 +28,8 @@ public sealed class StorageOptimizationServiceTests
             Assert.False(report.HasAnyCriticalIssues);
             // The always-open ReTrim entry is optional and does not make the report critical.
             Assert.Contains(report.OptionalFindings, f => f.Id == "retrim_all" && f.IsIssueDetected);
+            // fsutil cannot run here, so its settings read as unchecked, not as optimized.
+            Assert.All(report.CriticalFindings.Where(f => f.Id != "temp_junk"), f => Assert.Equal("НЕ ПРОВЕРЕНО", f.StatusBadge));
 
             // A sparse 600 MiB file costs no disk space but counts by its length.
             using (var big = File.Create(Path.Combine(folder, "big.dmp"))) big.SetLength(600L * 1024 * 1024);
@@ -58,8 +60,9 @@ public sealed class StorageOptimizationServiceTests
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             var nested = Write(Path.Combine("sub", "nested-old.tmp"), TimeSpan.FromHours(3));
 
-            // An unknown id changes nothing.
+            // An unknown id changes nothing, and a fix whose tool cannot run here reports failure.
             Assert.False(await StorageOptimizationService.FixFindingAsync("defrag"));
+            Assert.False(await StorageOptimizationService.FixFindingAsync("8dot3name"));
             Assert.True(File.Exists(old));
 
             Assert.True(await StorageOptimizationService.FixFindingAsync("temp_junk"));

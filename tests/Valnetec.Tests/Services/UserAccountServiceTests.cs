@@ -134,8 +134,9 @@ public sealed class UserAccountServiceTests : IDisposable
         var unlinked = await accounts.UnlinkTelegramAsync(synced);
         Assert.Null(unlinked.TelegramUserId);
         Assert.Null((await accounts.GetCurrentAccountAsync())?.TelegramUserId);
-        // The server dropped its link too, so a sync leaves the account unlinked.
-        Assert.Null((await accounts.CheckTelegramSyncStatusAsync(unlinked)).TelegramUserId);
+        // The server dropped its link too, so a sync clears a stale copy that still holds it.
+        Assert.Null((await accounts.CheckTelegramSyncStatusAsync(synced)).TelegramUserId);
+        Assert.Null((await accounts.GetCurrentAccountAsync())?.TelegramUserId);
     }
 
     [Fact]
