@@ -1,7 +1,7 @@
 namespace Valnetec.Core.Models;
 
 /// <summary>
-/// Identifies a weak spot slowing down the system. The positional part (BenchmarkModels.2.cs)
+/// Identifies a weak spot slowing down the system. The positional part (BenchmarkReport.cs)
 /// holds Title and Impact.
 /// </summary>
 public sealed partial record BenchmarkWeakSpot
@@ -16,7 +16,7 @@ public sealed partial record BenchmarkWeakSpot
 
 /// <summary>
 /// Identifies a resource hogging process running in the background. The positional part
-/// (BenchmarkModels.2.cs) holds Name.
+/// (BenchmarkReport.cs) holds Name.
 /// </summary>
 public sealed partial record BenchmarkResourceHog
 {
