@@ -67,10 +67,8 @@ public sealed class LocalErrorAnalysisService : ILocalErrorAnalysisService
         // A hint is kept when the prefix appears anywhere in the code, title, category or
         // description, ignoring case. Hints whose code starts with the prefix come first, then
         // those whose title starts with it. LINQ ordering is stable, so ties keep list order. For
-        // example, "0x8007" ranks every "0x8007…" code first, in list order, and then
-        // "0x80004005", whose description contains no such prefix but whose code matches only by
-        // contains. That last match happens because "0x80004005" does not contain "0x8007"… it is
-        // excluded unless another field holds the text.
+        // example, "0x8007" ranks every "0x8007…" code first, in list order. "0x80004005" does not
+        // contain "0x8007", so it is excluded unless another field holds the text.
         return all
             .Where(s => s.Code.Contains(normalized, StringComparison.OrdinalIgnoreCase) ||
                         s.Title.Contains(normalized, StringComparison.OrdinalIgnoreCase) ||
@@ -1063,18 +1061,17 @@ public sealed class LocalErrorAnalysisService : ILocalErrorAnalysisService
 
     private static bool ContainsToken(string text, string token)
     {
-        // The trimmed name is misleading: this is the whole input text with surrounding quotes and
-        // whitespace removed, not the token. Every check below compares the token against this
-        // text.
-        var cleanToken = text.Trim('\'', '"', '`', '‘', '’', '“', '”', '«', '»', ' ', '\t', '\r', '\n');
-        if (string.Equals(cleanToken, token, StringComparison.OrdinalIgnoreCase)) return true;
+        // The whole input text with surrounding quotes and whitespace removed. Every check below
+        // compares the token against this text.
+        var cleanText = text.Trim('\'', '"', '`', '‘', '’', '“', '”', '«', '»', ' ', '\t', '\r', '\n');
+        if (string.Equals(cleanText, token, StringComparison.OrdinalIgnoreCase)) return true;
 
         // The token must stand alone. No letter, digit or underscore may touch either side of it.
         // Any Unicode letter counts, so Cyrillic is covered too. "0x80070005" matches in "код
         // 0x80070005." but not in "0x800700051" or "ab0x80070005". Regex.Escape keeps tokens such
         // as "nvlddmkm.sys" or "LiveKernelEvent 141" literal, so the dot matches only a dot.
         if (Regex.IsMatch(
-            cleanToken,
+            cleanText,
             $@"(?<![\p{{L}}\p{{N}}_]){Regex.Escape(token)}(?![\p{{L}}\p{{N}}_])",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             return true;
@@ -1089,9 +1086,9 @@ public sealed class LocalErrorAnalysisService : ILocalErrorAnalysisService
             // A short form that makes up the whole input counts as a match. So an input of just
             // "1A" or "EF" finds MEMORY_MANAGEMENT or CRITICAL_PROCESS_DIED through their short
             // hex tokens.
-            if (string.Equals(cleanToken, hexWithoutPrefix, StringComparison.OrdinalIgnoreCase)) return true;
+            if (string.Equals(cleanText, hexWithoutPrefix, StringComparison.OrdinalIgnoreCase)) return true;
             if (Regex.IsMatch(
-                cleanToken,
+                cleanText,
                 $@"(?<![\p{{L}}\p{{N}}_]){Regex.Escape(hexWithoutPrefix)}(?![\p{{L}}\p{{N}}_])",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return true;

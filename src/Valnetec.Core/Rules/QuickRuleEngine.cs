@@ -38,8 +38,8 @@ public sealed class QuickRuleEngine : IRuleEngine
                 Confidence = FindingConfidence.Confirmed,
                 Evidence =
                 [
-                    new EvidenceItem("Свободное место", $"{disk.FreeBytes / (double)(1024*1024*1024):F1} ГБ ({disk.FreePercent:F1}%)", "System.IO.DriveInfo.AvailableFreeSpace"),
-                    new EvidenceItem("Объём тома", $"{disk.TotalBytes / (double)(1024*1024*1024):F1} ГБ", "System.IO.DriveInfo.TotalSize")
+                    new EvidenceItem("Свободное место", $"{disk.FreeBytes / (double)Gib:F1} ГБ ({disk.FreePercent:F1}%)", "System.IO.DriveInfo.AvailableFreeSpace"),
+                    new EvidenceItem("Объём тома", $"{disk.TotalBytes / (double)Gib:F1} ГБ", "System.IO.DriveInfo.TotalSize")
                 ],
                 Recommendation = "Просмотрите использование хранилища в параметрах Windows и выберите ненужные файлы самостоятельно. VALNETEC ничего не удаляет."
             });
