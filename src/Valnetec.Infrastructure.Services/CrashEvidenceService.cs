@@ -1,5 +1,4 @@
 using System.Security;
-using LocalCrashEvidenceEvent = Valnetec.Core.Models.CrashEvidenceEvent;
 using Valnetec.Core.Models;
 using Valnetec.Core.Services;
 
@@ -48,7 +47,7 @@ public sealed class CrashEvidenceService : ICrashEvidenceService
         Task.Run(() => Collect(cancellationToken), cancellationToken);
 
     public CrashEvidenceCorrelationReport Correlate(
-        IEnumerable<LocalCrashEvidenceEvent> events,
+        IEnumerable<CrashEvidenceEvent> events,
         IEnumerable<CrashDumpArtifact> artifacts,
         TimeSpan? maximumDifference = null)
     {

@@ -15,7 +15,7 @@ namespace Valnetec.Infrastructure.Services;
 /// </summary>
 public static class DpcLatencyService
 {
-    private static double _lastMeasuredPeak;
+    private static double _highestMeasuredPeak;
 
     /// <summary>
     /// Measures how far each of sampleCount sleeps of intervalMs overshoots. The run takes at least
@@ -61,7 +61,7 @@ public static class DpcLatencyService
             // are fewer than 10.
             double current = samples.Count > 0 ? samples.TakeLast(10).Average() : 0;
 
-            _lastMeasuredPeak = Math.Max(_lastMeasuredPeak, peak);
+            _highestMeasuredPeak = Math.Max(_highestMeasuredPeak, peak);
 
             // Снимаем реальную загрузку системных прерываний DPC/ISR
             double? dpcTime = null;

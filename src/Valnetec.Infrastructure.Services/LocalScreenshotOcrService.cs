@@ -11,12 +11,12 @@ namespace Valnetec.Infrastructure.Services;
 public sealed class LocalScreenshotOcrService : IScreenshotOcrService
 {
     private static readonly ILocalErrorAnalysisService ErrorAnalyzer = Valnetec.Core.ErrorAnalysis.LocalErrorAnalysisService.Shared;
-    private readonly string _models;
+    private readonly string _modelDirectory;
     /// <summary>
     /// Allows one analysis at a time per instance; later callers wait their turn.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
-    public LocalScreenshotOcrService(string? modelDirectory = null) => _models = modelDirectory ?? Path.Combine(AppContext.BaseDirectory, "TelemetryAssets", "tessdata");
+    public LocalScreenshotOcrService(string? modelDirectory = null) => _modelDirectory = modelDirectory ?? Path.Combine(AppContext.BaseDirectory, "TelemetryAssets", "tessdata");
     public async Task<ScreenshotAnalysisResult> AnalyzeAsync(string imagePath, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(imagePath);
@@ -30,7 +30,7 @@ public sealed class LocalScreenshotOcrService : IScreenshotOcrService
         if (!supported.Contains(file.Extension, StringComparer.OrdinalIgnoreCase)) return Unavailable("Поддерживаются PNG, JPEG, BMP и TIFF.");
         // Presence is checked before taking the gate, so a broken install fails without waiting
         // behind another run.
-        if (!File.Exists(Path.Combine(_models, "rus.traineddata")) || !File.Exists(Path.Combine(_models, "eng.traineddata"))) return Unavailable("Локальные модели rus/eng отсутствуют. Переустановите полный комплект VALNETEC.");
+        if (!File.Exists(Path.Combine(_modelDirectory, "rus.traineddata")) || !File.Exists(Path.Combine(_modelDirectory, "eng.traineddata"))) return Unavailable("Локальные модели rus/eng отсутствуют. Переустановите полный комплект VALNETEC.");
         // Acquired outside the try. If cancellation throws here, nothing is held and Release must
         // not run.
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -40,7 +40,7 @@ public sealed class LocalScreenshotOcrService : IScreenshotOcrService
             // values. Convert.ToHexString yields uppercase, which matches these constants under
             // ordinal comparison.
             foreach (var (name, expected) in new[] { ("eng", "7D4322BD2A7749724879683FC3912CB542F19906C83BCC1A52132556427170B2"), ("rus", "E16E5E036CCE1D9EC2B00063CF8B54472625B9E14D893A169E2B0DEDEB4DF225") })
-                await using (var model = File.OpenRead(Path.Combine(_models, name + ".traineddata")))
+                await using (var model = File.OpenRead(Path.Combine(_modelDirectory, name + ".traineddata")))
                 {
                     var actual = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(model, cancellationToken).ConfigureAwait(false));
                     if (!actual.Equals(expected, StringComparison.Ordinal))
@@ -57,7 +57,7 @@ public sealed class LocalScreenshotOcrService : IScreenshotOcrService
                 // Multiplying as long avoids int overflow; 8000 × 6000 = 48,000,000 pixels is
                 // rejected. The image is already fully decoded when this check runs.
                 if ((long)image.Width * image.Height > 40_000_000L) return Unavailable("Изображение превышает 40 мегапикселей.");
-                using var engine = new Tesseract.TesseractEngine(_models, "rus+eng", Tesseract.EngineMode.LstmOnly);
+                using var engine = new Tesseract.TesseractEngine(_modelDirectory, "rus+eng", Tesseract.EngineMode.LstmOnly);
                 using var page = engine.Process(image, Tesseract.PageSegMode.Auto);
                 var text = page.GetText().Trim();
                 var confidence = page.GetMeanConfidence();

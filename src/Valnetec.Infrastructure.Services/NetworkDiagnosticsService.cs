@@ -64,7 +64,7 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
         await Task.WhenAll(dnsTask, httpsTask, pingTask, gatewayTask).ConfigureAwait(false);
         var dns = await dnsTask.ConfigureAwait(false);
         var https = await httpsTask.ConfigureAwait(false);
-        var result = new NetworkProbeResult
+        return new NetworkProbeResult
         {
             DnsHost = request.DnsHost,
             DnsAddresses = dns.Addresses,
@@ -83,7 +83,6 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
                 gateway is null ? "Активный IPv4-шлюз не найден; VPN/IPv6 может использовать другой маршрут." : "Шлюз выбран из активных адаптеров; это не трассировка маршрута до цели.",
             ]
         };
-        return result;
     }
 
     public static void Validate(NetworkProbeRequest request)

@@ -384,8 +384,7 @@ public sealed class UserAccountService
 
             try
             {
-                var body = await response.Content.ReadFromJsonAsync<AuthResponse>(cancellationToken);
-                return (true, body);
+                return (true, await response.Content.ReadFromJsonAsync<AuthResponse>(cancellationToken));
             }
             catch (Exception ex) when (ex is JsonException or NotSupportedException)
             {

@@ -472,7 +472,7 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                     Manufacturer = Text(r, "Manufacturer", "Не определён"), DriverVersion = Text(r, "DriverVersion", "Не определена"),
                     DriverDate = WmiDate(r), DeviceClass = Text(r, "DeviceClass"),
                     Status = pnp is null ? "Не проверено" : Text(pnp, "Status", "Не проверено"),
-                    ProblemCode = pnp is null ? (int?)null : Int(pnp, "ConfigManagerErrorCode"),
+                    ProblemCode = pnp is null ? null : Int(pnp, "ConfigManagerErrorCode"),
                     IsSigned = r.GetValueOrDefault("IsSigned") as bool?,
                     InfName = Text(r, "InfName"), ProviderName = Text(r, "DriverProviderName")
                 });
@@ -569,11 +569,11 @@ public sealed partial class WindowsDiagnosticsService : IDiagnosticsService
                 ? CollectorAvailability.Partial
                 : CollectorAvailability.Unavailable;
         const string description = "Read-only: Run/RunOnce (HKCU/HKLM, 32/64 bit), папки Startup, задачи с триггером загрузки/входа, авто-службы и WMI. Издатель — только метаданные локального EXE, если его удалось безопасно прочитать; влияние на загрузку не измеряется.";
-        var registry = new CollectorStatus("startup", "Автозагрузка", combined, description);
+        var combinedStatus = new CollectorStatus("startup", "Автозагрузка", combined, description);
         var sorted = entries.OrderBy(e => e.Kind, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
         // Place the combined startup status first in the source list, followed by each individual source.
-        IReadOnlyList<CollectorStatus> allSources = [registry, .. statuses];
-        return new StartupCollection(sorted, registry, allSources);
+        IReadOnlyList<CollectorStatus> allSources = [combinedStatus, .. statuses];
+        return new StartupCollection(sorted, combinedStatus, allSources);
     }
 }
