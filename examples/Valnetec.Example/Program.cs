@@ -15,8 +15,8 @@ if (args.Length == 0)
 IReadOnlyList<ErrorRecommendation> recommendations;
 if (args[0] == "--image" && args.Length >= 2)
 {
-    int models = Array.IndexOf(args, "--models");
-    IScreenshotOcrService ocr = new LocalScreenshotOcrService(models > 0 && models + 1 < args.Length ? args[models + 1] : null);
+    int modelsFlag = Array.IndexOf(args, "--models");
+    IScreenshotOcrService ocr = new LocalScreenshotOcrService(modelsFlag > 0 && modelsFlag + 1 < args.Length ? args[modelsFlag + 1] : null);
     ScreenshotAnalysisResult result = await ocr.AnalyzeAsync(args[1]);
     Console.WriteLine($"OCR: {result.Availability}. {result.Detail}");
     if (result.Text.Length > 0) Console.WriteLine("Распознано: " + result.Text);

@@ -47,10 +47,10 @@ public sealed class PerformancePassportTests
     public void FingerprintsIgnoreEnumerationOrderButFollowChangesAndStayEmptyWhenUnknown()
     {
         var report = CoreScans.Desktop();
-        var drivers = PerformancePassportBuilder.CreateContext(report).DriverSetFingerprint;
+        var driverSetFingerprint = PerformancePassportBuilder.CreateContext(report).DriverSetFingerprint;
 
-        Assert.Equal(drivers, PerformancePassportBuilder.CreateContext(report with { Drivers = report.Drivers.Reverse().ToArray() }).DriverSetFingerprint);
-        Assert.NotEqual(drivers, PerformancePassportBuilder.CreateContext(report with
+        Assert.Equal(driverSetFingerprint, PerformancePassportBuilder.CreateContext(report with { Drivers = report.Drivers.Reverse().ToArray() }).DriverSetFingerprint);
+        Assert.NotEqual(driverSetFingerprint, PerformancePassportBuilder.CreateContext(report with
         {
             Drivers = [report.Drivers[0] with { DriverVersion = "32.0.15.6590" }, report.Drivers[1]]
         }).DriverSetFingerprint);

@@ -8,7 +8,6 @@ namespace Valnetec.Tests.Core;
 public sealed class QuickRuleEngineTests
 {
     private const long Gb = CoreScans.Gb;
-    private const ulong Ram = 1UL << 30;
 
     private static CollectorStatus Status(string id, CollectorAvailability availability) => new(id, id, availability, "");
 
@@ -24,8 +23,8 @@ public sealed class QuickRuleEngineTests
     {
         var snapshot = new SystemSnapshot
         {
-            TotalMemoryBytes = 16UL * Ram,
-            AvailableMemoryBytes = 3UL * Ram / 4,
+            TotalMemoryBytes = 16UL * Gb,
+            AvailableMemoryBytes = 3UL * Gb / 4,
             // An unready card-reader volume reports zero size; it must not read as "0% free".
             Disks = [Disk(100 * Gb, 5 * Gb), Disk(0, 0) with { Name = @"E:\" }],
             NetworkAdapters =
@@ -69,8 +68,8 @@ public sealed class QuickRuleEngineTests
     public void MemoryAndCpuRulesNeedEveryConditionAndAReadSample()
     {
         // 92% used with 1.5 GB still available is not pressure; 0.8 GB is.
-        Assert.Empty(Ids(new() { TotalMemoryBytes = 20UL * Ram, AvailableMemoryBytes = 3UL * Ram / 2 }));
-        var low = new SystemSnapshot { TotalMemoryBytes = 10UL * Ram, AvailableMemoryBytes = 4UL * Ram / 5 };
+        Assert.Empty(Ids(new() { TotalMemoryBytes = 20UL * Gb, AvailableMemoryBytes = 3UL * Gb / 2 }));
+        var low = new SystemSnapshot { TotalMemoryBytes = 10UL * Gb, AvailableMemoryBytes = 4UL * Gb / 5 };
         Assert.Equal(["MEMORY-PRESSURE-001"], Ids(low));
         Assert.Empty(Ids(new() { CpuUsagePercent = 97, CpuSampleDurationSeconds = 0 }));
         Assert.Equal(["CPU-SAMPLE-001"], Ids(new() { CpuUsagePercent = 97, CpuSampleDurationSeconds = 0.5 }));
