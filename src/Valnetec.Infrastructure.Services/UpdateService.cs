@@ -193,7 +193,7 @@ public sealed class UpdateService(
             // still running.
             FileStream handle = lockedFile;
             lockedFile = null;
-            TelemetryDirectoryLease directories = lockedDirectory;
+            TelemetryDirectoryLease directoryLease = lockedDirectory;
             lockedDirectory = null;
             // Read before the task below can dispose the process.
             int installerId = installer.Id;
@@ -205,7 +205,7 @@ public sealed class UpdateService(
                 finally
                 {
                     handle.Dispose();
-                    directories.Dispose();
+                    directoryLease.Dispose();
                     installer.Dispose();
                 }
             });
